@@ -1,0 +1,3 @@
+global using SimAtlas.utils;
+global using BRIVENO.SimAtlas.Application.Common;
+global using Serilog;

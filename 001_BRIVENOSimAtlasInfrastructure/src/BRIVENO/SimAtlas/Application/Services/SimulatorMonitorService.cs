@@ -396,11 +396,11 @@ namespace BRIVENO.SimAtlas.Application.Services
             // reach this check.
             if (processName.Equals("FlightSimulator"))
             {
-                return SimulatorVersion.MSFS_2020;
+                return SimulatorVersion.MSFS2020;
             }
             else if (processName.Equals("FlightSimulator2024"))
             {
-                return SimulatorVersion.MSFS_2024;
+                return SimulatorVersion.MSFS2024;
             }
 
             return null;
@@ -448,10 +448,10 @@ namespace BRIVENO.SimAtlas.Application.Services
                 double matchPercentage = (double)(requiredModules.Count - missingModules.Count) / requiredModules.Count * 100;
                 switch (simulatorVersion)
                 {
-                    case SimulatorVersion.MSFS_2020:
+                    case SimulatorVersion.MSFS2020:
                         return matchPercentage >= 30.0;
 
-                    case SimulatorVersion.MSFS_2024:
+                    case SimulatorVersion.MSFS2024:
                         return matchPercentage >= 30.0;
 
                     default:
@@ -532,10 +532,10 @@ namespace BRIVENO.SimAtlas.Application.Services
 
             var allCombinations = new[]
             {
-                (SimulatorVersion.MSFS_2020, SimulatorPublishPlatfrom.Msstore),
-                (SimulatorVersion.MSFS_2020, SimulatorPublishPlatfrom.Steam),
-                (SimulatorVersion.MSFS_2024, SimulatorPublishPlatfrom.Msstore),
-                (SimulatorVersion.MSFS_2024, SimulatorPublishPlatfrom.Steam)
+                (SimulatorVersion.MSFS2020, SimulatorPublishPlatfrom.MicrosoftStore),
+                (SimulatorVersion.MSFS2020, SimulatorPublishPlatfrom.Steam),
+                (SimulatorVersion.MSFS2024, SimulatorPublishPlatfrom.MicrosoftStore),
+                (SimulatorVersion.MSFS2024, SimulatorPublishPlatfrom.Steam)
             };
 
             foreach (var (version, platform) in allCombinations)

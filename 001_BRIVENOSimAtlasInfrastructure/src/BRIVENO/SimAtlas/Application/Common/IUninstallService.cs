@@ -1,0 +1,6 @@
+namespace BRIVENO.SimAtlas.Application.Common;
+
+public interface IUninstallService
+{
+    void PerformUninstallCleanup();
+}

@@ -1,0 +1,9 @@
+namespace BRIVENO.SimAtlas.Domain.Models;
+
+public enum NotificationType
+{
+    Info,
+    Success,
+    Warning,
+    Error
+}

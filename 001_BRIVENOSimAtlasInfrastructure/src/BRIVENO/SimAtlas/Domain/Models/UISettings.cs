@@ -1,0 +1,5 @@
+namespace BRIVENO.SimAtlas.Domain.Models;
+
+public class UISettings
+{
+}

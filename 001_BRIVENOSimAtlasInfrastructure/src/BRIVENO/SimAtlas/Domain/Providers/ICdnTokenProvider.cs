@@ -1,0 +1,8 @@
+using BRIVENO.SimAtlas.Domain.Models;
+
+namespace BRIVENO.SimAtlas.Domain.Providers;
+
+public interface ICdnTokenProvider
+{
+    Task<CdnToken> GetTokenAsync();
+}

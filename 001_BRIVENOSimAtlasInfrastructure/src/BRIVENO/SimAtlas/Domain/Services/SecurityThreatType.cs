@@ -1,0 +1,7 @@
+namespace BRIVENO.SimAtlas.Domain.Services;
+
+public enum SecurityThreatType
+{
+    Debugger,
+    Tampering
+}

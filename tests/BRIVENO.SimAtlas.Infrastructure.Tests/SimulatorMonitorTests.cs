@@ -1,0 +1,43 @@
+using System.Diagnostics;
+using BRIVENO.SimAtlas.Application.Services;
+using BRIVENO.SimAtlas.Domain.Models;
+using BRIVENO.SimAtlas.Infrastructure;
+using BRIVENO.SimAtlas.Infrastructure.Services;
+
+namespace BRIVENO.SimAtlas.Infrastructure.Tests;
+
+public class SimulatorMonitorTests
+{
+    /// <summary>
+    /// Starts a long sleep under the simulator's process name, the way the simulator shows up in
+    /// the process list.
+    /// </summary>
+    internal static Process StartFakeSimulator(string processName = "FlightSimulator")
+    {
+        var exe = Path.Combine(TestEnvironment.NewFolder(), processName);
+        File.Copy("/bin/sleep", exe);
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        return Process.Start(exe, "60");
+    }
+
+    [Fact]
+    public async Task Simulator_start_and_stop_are_seen()
+    {
+        var env = new SimulatorEnviromentService(new UserSettingsService(new AppEnvironmentService(TestEnvironment.NewFolder())));
+        using var monitor = new SimulatorMonitorService(env);
+        var launched = new TaskCompletionSource<SimulatorVersion>();
+        var closed = new TaskCompletionSource<SimulatorVersion>();
+        monitor.SimulatorLaunched += (_, e) => launched.TrySetResult(e.Version);
+        monitor.SimulatorClosed += (_, e) => closed.TrySetResult(e.Version);
+        monitor.StartMonitoring(100);
+
+        using var sim = StartFakeSimulator();
+        Assert.Equal(SimulatorVersion.MSFS2020, await launched.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.True(monitor.IsSimulatorRunning);
+        Assert.True(monitor.SimulatorHasBeenRunning(SimulatorVersion.MSFS2020));
+
+        sim.Kill();
+        Assert.Equal(SimulatorVersion.MSFS2020, await closed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.False(monitor.IsSimulatorRunning);
+    }
+}

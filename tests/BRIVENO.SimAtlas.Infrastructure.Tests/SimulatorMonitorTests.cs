@@ -27,8 +27,8 @@ public class SimulatorMonitorTests
         using var monitor = new SimulatorMonitorService(env);
         var launched = new TaskCompletionSource<SimulatorVersion>();
         var closed = new TaskCompletionSource<SimulatorVersion>();
-        monitor.SimulatorLaunched += (_, e) => launched.TrySetResult(e.Version);
-        monitor.SimulatorClosed += (_, e) => closed.TrySetResult(e.Version);
+        monitor.SimulatorLaunched += (_, e) => launched.TrySetResult(e.Simulator!.Value);
+        monitor.SimulatorClosed += (_, e) => closed.TrySetResult(e.Simulator!.Value);
         monitor.StartMonitoring(100);
 
         using var sim = StartFakeSimulator();

@@ -2,7 +2,7 @@ using BRIVENO.SimAtlas.Application.Services;
 using BRIVENO.SimAtlas.Domain.Models;
 using BRIVENO.SimAtlas.Domain.Repositories;
 using BRIVENO.SimAtlas.Domain.Events;
-using BRIVENO.SimAtlas.Infrastructure.Security;
+using BRIVENO.SimAtlas.Infrastructure.security;
 using BRIVENO.SimAtlas.Shared;
 using Serilog;
 using System;

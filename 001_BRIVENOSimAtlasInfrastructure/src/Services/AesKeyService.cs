@@ -1,5 +1,5 @@
 using BRIVENO.SimAtlas.Application.Services;
-using BRIVENO.SimAtlas.Infrastructure.Security;
+using BRIVENO.SimAtlas.Infrastructure.security;
 using BRIVENO.SimAtlas.Infrastructure.supabase;
 using Microsoft.Extensions.Logging;
 using System.Security.Cryptography;

@@ -31,7 +31,7 @@ public class SupabaseAuthPersistance : IGotrueSessionPersistence<Session>
         {
             string sessionJson = JsonSerializer.Serialize( session );
             byte[] encryptedJson = ProtectData( sessionJson );
-            File.WriteAllBytes( cachePath, encryptedJson );
+            AuthFileEntries.Write( cachePath, "session", encryptedJson );
         }
         catch ( Exception ex )
         {
@@ -49,13 +49,13 @@ public class SupabaseAuthPersistance : IGotrueSessionPersistence<Session>
     {
         try
         {
-            if ( !File.Exists(cachePath) )
+            byte[]? encryptedData = AuthFileEntries.Read(cachePath, "session");
+            if ( encryptedData == null )
             {
                 Log.Debug("Cache file does not exist.");
                 return null;
             }
 
-            byte[] encryptedData = File.ReadAllBytes(cachePath);
             string sessionJson = UnprotectData( encryptedData );
             Log.Debug("Cache file loaded and decrypted.");
 
@@ -72,7 +72,7 @@ public class SupabaseAuthPersistance : IGotrueSessionPersistence<Session>
     {
         try
         {
-            if ( File.Exists(cachePath) )
+            if ( File.Exists(cachePath) && AuthFileEntries.Remove(cachePath, "session") )
             {
                 // Overwrite the file with random data to ensure irrecoverability
                 byte[] randomData = new byte[256];

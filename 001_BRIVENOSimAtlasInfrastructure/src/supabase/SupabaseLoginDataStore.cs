@@ -63,7 +63,7 @@ public class SupabaseLoginDataStore
             string jsonData = JsonSerializer.Serialize( loginData );
             var encryptedData = ProtectData(jsonData);
 
-            File.WriteAllBytes( _cachePath, encryptedData );
+            AuthFileEntries.Write( _cachePath, "login", encryptedData );
             Log.Debug("Login data saved and encrypted successfully");
         }
         catch ( Exception ex )
@@ -87,13 +87,13 @@ public class SupabaseLoginDataStore
 
         try
         {
-            if ( !File.Exists( _cachePath ) )
+            var encryptedData = AuthFileEntries.Read(_cachePath, "login");
+            if ( encryptedData == null )
             {
                 Log.Debug("Login data file does not exist.");
                 return false;
             }
 
-            var encryptedData = File.ReadAllBytes(_cachePath);
             string jsonData = UnprotectData( encryptedData );
             LoginData? loginData = JsonSerializer.Deserialize<LoginData>( jsonData );
 
@@ -121,10 +121,11 @@ public class SupabaseLoginDataStore
             // If decryption fails, try to delete the corrupted file
             try
             {
-                // Any read, decrypt or parse failure deletes the file so later loads do not fail
+                // Any read, decrypt or parse failure drops the login entry (and the file once
+                // nothing else is in it) so later loads do not fail
                 // the same way. Errors from the delete are swallowed so the method still returns
                 // false.
-                if ( File.Exists( _cachePath ) )
+                if ( File.Exists( _cachePath ) && AuthFileEntries.Remove( _cachePath, "login" ) )
                 {
                     File.Delete( _cachePath );
                     Log.Debug("Deleted corrupted login data file.");
@@ -148,7 +149,7 @@ public class SupabaseLoginDataStore
     {
         try
         {
-            if ( File.Exists( _cachePath ) )
+            if ( File.Exists( _cachePath ) && AuthFileEntries.Remove( _cachePath, "login" ) )
             {
                 // Overwrite the file with random data to ensure irrecoverability
                 var randomData = new byte[256];

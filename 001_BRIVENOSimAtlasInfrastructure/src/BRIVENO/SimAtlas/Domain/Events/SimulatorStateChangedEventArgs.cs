@@ -3,8 +3,8 @@ using BRIVENO.SimAtlas.Domain.Models;
 
 namespace BRIVENO.SimAtlas.Domain.Events;
 
-public class SimulatorStateChangedEventArgs(SimulatorVersion version, Process process) : EventArgs
+public class SimulatorStateChangedEventArgs(SimulatorVersion? simulator, Process? process) : EventArgs
 {
-    public SimulatorVersion Version { get; } = version;
-    public Process Process { get; } = process;
+    public SimulatorVersion? Simulator { get; } = simulator;
+    public Process? Process { get; } = process;
 }

@@ -1,0 +1,8 @@
+namespace BRIVENO.SimAtlas.Domain.Models;
+
+public enum NetworkStatus
+{
+    Unknown,
+    Online,
+    Offline
+}

@@ -8,13 +8,9 @@ namespace BRIVENO.SimAtlas.Domain.Models.Server;
 /// </summary>
 public class Branch
 {
-    [JsonPropertyName("id")]
     public string Id { get; set; } = string.Empty;
-
-    [JsonPropertyName("name")]
     public string Name { get; set; } = string.Empty;
 
-    [JsonPropertyName("releaseName")]
     public string ReleaseName { get; set; } = string.Empty;
 
     [JsonIgnore]

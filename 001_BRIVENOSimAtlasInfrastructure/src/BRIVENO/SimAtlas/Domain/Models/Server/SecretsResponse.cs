@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace BRIVENO.SimAtlas.Domain.Models.Server;
 
 /// <summary>
@@ -7,9 +5,6 @@ namespace BRIVENO.SimAtlas.Domain.Models.Server;
 /// </summary>
 public class SecretsResponse
 {
-    [JsonPropertyName("packageId")]
     public int PackageId { get; set; }
-
-    [JsonPropertyName("rsaEncryptedSecret")]
     public string? RsaEncryptedSecret { get; set; }
 }

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace BRIVENO.SimAtlas.Domain.Models.Server;
 
 public class SessionHeartbeatResponse
@@ -7,9 +5,6 @@ public class SessionHeartbeatResponse
     /// <summary>
     /// False when this device's session is no longer the account's active one.
     /// </summary>
-    [JsonPropertyName("active")]
     public bool Active { get; set; }
-
-    [JsonPropertyName("serverTime")]
     public DateTime ServerTime { get; set; }
 }

@@ -7,8 +7,6 @@ using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using BRIVENO.SimAtlas.Application.NamedPipe;
 using BRIVENO.SimAtlas.Application.Services;
-using BRIVENO.SimAtlas.Application.Interfaces;
-using BRIVENO.SimAtlas.Shared.Interfaces;
 using BRIVENO.SimAtlas.Shared;
 using BRIVENO.SimAtlas.Infrastructure.Services;
 using BRIVENO.SimAtlas.Launcher.Configuration;
@@ -18,7 +16,6 @@ using BRIVENO.SimAtlas.Infrastructure.NamedPipe;
 using BRIVENO.SimAtlas.Infrastructure.supabase;
 using BRIVENO.SimAtlas.Domain.Providers;
 using Supabase;
-using Application = System.Windows.Application;
 using Serilog;
 using Sentry;
 using System.Diagnostics;
@@ -26,6 +23,7 @@ using System.IO;
 
 namespace BRIVENO.SimAtlas.Launcher
 {
+using Application = System.Windows.Application;
     /// <summary>
     /// Interaction logic for App.xaml
     /// </summary>

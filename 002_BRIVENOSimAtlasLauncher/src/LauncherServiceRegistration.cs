@@ -1,6 +1,7 @@
 using BRIVENO.SimAtlas.Domain.Services;
 using BRIVENO.SimAtlas.Application.NamedPipe;
 using BRIVENO.SimAtlas.Domain.Providers;
+using BRIVENO.SimAtlas.Infrastructure;
 using BRIVENO.SimAtlas.Infrastructure.NamedPipe;
 using BRIVENO.SimAtlas.Infrastructure.Services;
 using BRIVENO.SimAtlas.Infrastructure.supabase;

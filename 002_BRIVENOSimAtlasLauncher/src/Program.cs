@@ -56,6 +56,13 @@ namespace BRIVENO.SimAtlas.Launcher
         [MethodImpl(MethodImplOptions.NoOptimization | MethodImplOptions.NoInlining)]
         private static void RunApp()
         {
+            // The error dialogs send the user to these logs.
+            Log.Logger = new LoggerConfiguration()
+                .MinimumLevel.Debug()
+                .WriteTo.File(Path.Combine(new AppEnvironmentService().RootPath, "logs", "launcher-.log"),
+                    rollingInterval: RollingInterval.Day, retainedFileCountLimit: 7)
+                .CreateLogger();
+
             var app = new App();
             app.InitializeComponent();
             app.Run();

@@ -1,6 +1,5 @@
 using BRIVENO.SimAtlas.Application.Services;
 using BRIVENO.SimAtlas.Domain.Events;
-using BRIVENO.SimAtlas.Domain.Models.Installations;
 using BRIVENO.SimAtlas.Launcher.Configuration;
 using BRIVENO.SimAtlas.Shared;
 using Serilog;

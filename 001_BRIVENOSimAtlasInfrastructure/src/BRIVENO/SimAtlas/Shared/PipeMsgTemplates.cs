@@ -1,0 +1,6 @@
+namespace BRIVENO.SimAtlas.Shared;
+
+public static class PipeMsgTemplates
+{
+    public static string LauncherPathTemplate(string launcherPath) => $"LauncherPath:{launcherPath}";
+}

@@ -1,0 +1,6 @@
+namespace BRIVENO.SimAtlas.Launcher.Services;
+
+public interface IUpdateService
+{
+    Task CheckAndApplyUpdatesAsync(bool isAutostart);
+}

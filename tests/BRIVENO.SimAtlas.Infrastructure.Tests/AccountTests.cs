@@ -110,7 +110,7 @@ public class AccountTests
 
         using var packageKey = await aes.GetKeyForPackageAsync("7");
 
-        Assert.Equal(Convert.FromHexString(key), packageKey.AsSpan().ToArray());
+        Assert.Equal(Convert.FromHexString(key), packageKey.Data.ToArray());
         await Assert.ThrowsAnyAsync<Exception>(() => aes.GetKeyForPackageAsync("8"));
     }
 }

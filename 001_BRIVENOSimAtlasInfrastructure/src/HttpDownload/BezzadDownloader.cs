@@ -756,8 +756,8 @@ public class BezzadDownloader : IDownloadManager, IDisposable
   /// <returns>The highest priority work item, or null if all queues are empty</returns>
   private DownloadWorkItem? DequeueByPriority()
   {
-    // Check queues in priority order: High -> Normal -> Low
-    var priorityOrder = new[] { DownloadPriority.High, DownloadPriority.Normal, DownloadPriority.Low };
+    // Check queues in priority order: High -> Dependency -> Normal -> Low
+    var priorityOrder = new[] { DownloadPriority.High, DownloadPriority.Dependency, DownloadPriority.Normal, DownloadPriority.Low };
 
     foreach (var priority in priorityOrder)
     {

@@ -17,7 +17,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.Repositories
     /// </summary>
     public class DatasetRepository : IDatasetRepository
     {
-        private const string PUBLIC_CDN_BASE_URL = "https://simatlas-public.b-cdn.net/DATASETS/";
+        private static string PUBLIC_CDN_BASE_URL => Environment.GetEnvironmentVariable("SIMATLAS_PUBLIC_CDN_URL") ?? "https://simatlas-public.b-cdn.net/DATASETS/";
         private readonly object _syncRoot = new();
         private List<Package> _packages = [];
         private List<Airport> _airports = [];

@@ -11,7 +11,7 @@ public sealed class SecureByteArray(byte[] bytes) : IDisposable
 
     public int Length => _bytes.Length;
 
-    public ReadOnlySpan<byte> AsSpan() => _bytes;
+    public ReadOnlySpan<byte> Data => _bytes;
 
     public void Dispose() => CryptographicOperations.ZeroMemory(_bytes);
 }

@@ -1,0 +1,6 @@
+namespace BRIVENO.SimAtlas.Domain.Models;
+
+public enum FileNodeAction
+{
+    Open
+}

@@ -32,8 +32,8 @@ public class PackageSelectorService : IPackageSelectorService {
     /// GetBranchStatus, ValidateBranchEnable, EnableBranch and DisableBranch.
     /// </summary>
     private readonly Dictionary<SimulatorVersion, HashSet<Branch>> _enabledBranches = new() {
-        {SimulatorVersion.Msfs2020, []},
-        {SimulatorVersion.Msfs2024, []}
+        {SimulatorVersion.MSFS2020, []},
+        {SimulatorVersion.MSFS2024, []}
     };
     /// <summary>
     /// Caches validation results per branch and simulator. Entries are cleared when that simulator

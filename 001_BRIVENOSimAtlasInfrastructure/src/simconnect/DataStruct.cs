@@ -13,6 +13,6 @@ internal class DataStruct
         public double altitude_ft;
         public double height_ft;
         public double cameraState;
-        public bool slewActive;
+        public double slewActive;
     }
 }

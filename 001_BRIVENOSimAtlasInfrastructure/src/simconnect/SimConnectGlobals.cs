@@ -1,30 +1,6 @@
 namespace BRIVENO.SimAtlas.Infrastructure.simconnect;
 
 /// <summary>
-/// Enum mapper for all SimConnect commands: requests, events, simvars and groups.
-/// </summary>
-internal enum EVENTID
-{
-    SEC1 = 0,
-}
-
-/// <summary>
-/// Enum mapper for all SimConnect data structure IDs.
-/// </summary>
-internal enum SIMVARDEFINITION
-{
-    Def1 = 0,
-}
-
-/// <summary>
-/// Enum mapper for all SimConnect requests IDs.
-/// </summary>
-internal enum SIMVARREQUEST
-{
-    Req1 = 0,
-}
-
-/// <summary>
 /// Interlocked.Increment returns the new value and starts from 1, so the first ID handed out is 2;
 /// increments are atomic across threads.
 /// </summary>

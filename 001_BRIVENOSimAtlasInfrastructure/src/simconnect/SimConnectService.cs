@@ -147,7 +147,7 @@ public class SimConnectService : ISimulatorDataService, IDisposable
 
             bool is3D = CameraIn3D(ConnectedSimulator.Value, (int)struct1.cameraState);
             // A flight counts as valid only while the camera is in a 3D view and slew is off.
-            ValidFlight = is3D && !struct1.slewActive;
+            ValidFlight = is3D && struct1.slewActive == 0;
 
             // Safely invoke the Updated event with try-catch
             try

@@ -10,8 +10,12 @@ public class Branch
 {
     public string Id { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
-
     public string ReleaseName { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The branch enabled when the user has not chosen one.
+    /// </summary>
+    public bool IsDefault { get; set; }
 
     [JsonIgnore]
     public Package Package { get; set; } = null!;

@@ -1,0 +1,8 @@
+using BRIVENO.SimAtlas.Domain.Models.EdgeFunctions;
+
+namespace BRIVENO.SimAtlas.Application.Services;
+
+public interface IPackageProximityService
+{
+    Action<LogPackageUsageAirportRequest>? ProximityTriggered { get; set; }
+}

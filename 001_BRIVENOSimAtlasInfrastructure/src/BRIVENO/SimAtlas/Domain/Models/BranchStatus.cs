@@ -1,0 +1,9 @@
+namespace BRIVENO.SimAtlas.Domain.Models;
+
+public enum BranchStatus
+{
+    CanEnable,
+    CannotEnable,
+    Enabled,
+    RestartRequired
+}

@@ -264,9 +264,9 @@ public class ApplicationLifecycleService : IApplicationLifecycleService
             {
                 try
                 {
-                    // Only logs; the cache is not cleared here, and temp files are removed by
-                    // ShutdownAsync alone.
+                    // Only the temporary files are removed; the cached package files stay.
                     _logger.LogDebug("Clearing local cache");
+                    _localCacheService.ClearTempFiles();
                 }
                 catch (Exception ex)
                 {

@@ -12,7 +12,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.bunny;
 /// Downloads CDN files to local paths or streams. Concurrent downloads of one target are merged
 /// into one task, and low-priority ones can be cancelled together.
 /// </summary>
-public class BunnyFileFetcher : IRemoteFileFetcher, IDisposable
+public class BunnyFileFetcher : IRemoteFileFetcher, IBranchLifecycleService, IDisposable
 {
     private readonly IDownloadManager _downloadManager;
     private readonly ICdnTokenProvider _cdnTokenProvider;
@@ -657,6 +657,8 @@ public class BunnyFileFetcher : IRemoteFileFetcher, IDisposable
             throw new ObjectDisposedException(nameof(BunnyFileFetcher));
         }
     }
+
+    void IBranchLifecycleService.CancelPreload() => CancelAllLowPriorityDownloads();
 
     public void CancelAllLowPriorityDownloads()
     {

@@ -10,5 +10,6 @@ public enum CBFileAccess : uint
     file_read_ea = 0x0008,
     file_write_ea = 0x0010,
     file_read_attributes = 0x0080,
-    file_write_attributes = 0x0100
+    file_write_attributes = 0x0100,
+    Delete = 0x10000
 }

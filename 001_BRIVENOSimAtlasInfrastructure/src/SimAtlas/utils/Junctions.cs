@@ -36,12 +36,22 @@ public static class Junctions
     /// </summary>
     public static void RemoveSymlink(string junctionPath)
     {
-        Directory.Delete(junctionPath, recursive: false);
+        if (OperatingSystem.IsWindows())
+        {
+            Directory.Delete(junctionPath, recursive: false);
+        }
+        else
+        {
+            File.Delete(junctionPath);
+        }
     }
 
+    /// <summary>
+    /// Also finds links whose target is gone, which are not listed as folders off Windows.
+    /// </summary>
     public static void RemoveAllSymlinks(string directory, string prefix)
     {
-        foreach (var path in Directory.GetDirectories(directory, prefix + "*"))
+        foreach (var path in Directory.GetFileSystemEntries(directory, prefix + "*"))
         {
             if (new DirectoryInfo(path).Attributes.HasFlag(FileAttributes.ReparsePoint))
             {

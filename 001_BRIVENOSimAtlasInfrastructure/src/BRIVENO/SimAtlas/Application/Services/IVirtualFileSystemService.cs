@@ -8,4 +8,11 @@ namespace BRIVENO.SimAtlas.Application.Services;
 public interface IVirtualFileSystemService
 {
     FolderNode RootNode { get; }
+    void Initialize(VolumeConfiguration config);
+
+    /// <summary>
+    /// 0 on success, else the driver's error code.
+    /// </summary>
+    int Mount();
+    int Unmount();
 }

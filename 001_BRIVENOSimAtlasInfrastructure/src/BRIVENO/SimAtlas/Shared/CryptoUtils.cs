@@ -1,4 +1,4 @@
-namespace BRIVENO.SimAtlas.Infrastructure.security;
+namespace BRIVENO.SimAtlas.Shared;
 
 /// <summary>
 /// Encrypted cache files start with a magic tag, then a 16-byte nonce, then the AES-CTR

@@ -1,13 +1,13 @@
 using System.Security.Cryptography;
 
-namespace BRIVENO.SimAtlas.Infrastructure.security;
+namespace BRIVENO.SimAtlas.Shared;
 
 /// <summary>
 /// A read-only, seekable view of an encrypted cache file that decrypts only the bytes that are
 /// read (AES-CTR, so any position can be reached). The key is checked against the success header
 /// when the stream is made.
 /// </summary>
-public sealed class OnDemandDecryptionStreamNI : Stream
+public sealed class OnDemandDecryptionStreamNI : OnDemandDecryptionStream
 {
     private const int BlockSize = 16;
     private readonly Stream _inner;

@@ -119,15 +119,15 @@ public class DriveTests
     {
         using var drive = await Mounted();
         var volume = CBFS.FindMounted(drive.MountingPoint)!;
-        using var sim = SimulatorMonitorTests.StartFakeSimulator();
-        drive.Mount.AddGrantedProcess(sim);
+        using var sim = new SimulatorMonitorTests.FakeSimulator();
+        drive.Mount.AddGrantedProcess(sim.Process);
         const string layout = "\\MSFS2020\\brv-airport-eddm\\layout.json";
-        Assert.Equal("{\"layout\":true}", drive.Read(volume, layout, sim.Id));
+        Assert.Equal("{\"layout\":true}", drive.Read(volume, layout, sim.Process.Id));
         await TestEnvironment.WaitUntil(() => drive.Monitor.IsSimulatorRunning);
 
         sim.Kill();
         await TestEnvironment.WaitUntil(() => !drive.Monitor.IsSimulatorRunning);
 
-        Assert.Equal(5, Assert.Throws<CBFSConnectException>(() => volume.OpenFile(layout, sim.Id)).Code);
+        Assert.Equal(5, Assert.Throws<CBFSConnectException>(() => volume.OpenFile(layout, sim.Process.Id)).Code);
     }
 }

@@ -45,7 +45,7 @@ public class SelectionTests
     {
         using var s = await Selection.Start();
         var branch = s.Branch("b-1");
-        using var sim = SimulatorMonitorTests.StartFakeSimulator();
+        using var sim = new SimulatorMonitorTests.FakeSimulator();
         await TestEnvironment.WaitUntil(() => s.Monitor.RunningSimulators.ContainsKey(SimulatorVersion.MSFS2020));
 
         await s.Selector.EnableBranch(branch, SimulatorVersion.MSFS2020);

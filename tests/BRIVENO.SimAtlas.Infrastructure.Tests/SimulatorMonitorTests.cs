@@ -9,15 +9,32 @@ namespace BRIVENO.SimAtlas.Infrastructure.Tests;
 public class SimulatorMonitorTests
 {
     /// <summary>
-    /// Starts a long sleep under the simulator's process name, the way the simulator shows up in
-    /// the process list.
+    /// A long sleep under the simulator's process name, the way the simulator shows up in the
+    /// process list; disposing it ends it.
     /// </summary>
-    internal static Process StartFakeSimulator(string processName = "FlightSimulator")
+    internal sealed class FakeSimulator : IDisposable
     {
-        var exe = Path.Combine(TestEnvironment.NewFolder(), processName);
-        File.Copy("/bin/sleep", exe);
-        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-        return Process.Start(exe, "60");
+        public Process Process { get; }
+
+        public FakeSimulator()
+        {
+            var exe = Path.Combine(TestEnvironment.NewFolder(), "FlightSimulator");
+            File.Copy("/bin/sleep", exe);
+            File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            Process = Process.Start(exe, "60");
+        }
+
+        public void Kill()
+        {
+            Process.Kill();
+            Process.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            if (!Process.HasExited) Kill();
+            Process.Dispose();
+        }
     }
 
     [Fact]
@@ -31,7 +48,7 @@ public class SimulatorMonitorTests
         monitor.SimulatorClosed += (_, e) => closed.TrySetResult(e.Simulator!.Value);
         monitor.StartMonitoring(100);
 
-        using var sim = StartFakeSimulator();
+        using var sim = new FakeSimulator();
         Assert.Equal(SimulatorVersion.MSFS2020, await launched.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.True(monitor.IsSimulatorRunning);
         Assert.True(monitor.SimulatorHasBeenRunning(SimulatorVersion.MSFS2020));

@@ -25,7 +25,7 @@ public class UsageTests
     {
         using var s = await Selection.Start();
         await s.Selector.EnableBranch(s.Branch("b-1"), SimulatorVersion.MSFS2020);
-        using var sim = SimulatorMonitorTests.StartFakeSimulator();
+        using var sim = new SimulatorMonitorTests.FakeSimulator();
         await TestEnvironment.WaitUntil(() => s.Monitor.IsSimulatorRunning);
         SimulatedSimulator.Running = true;
         SimulatedSimulator.VersionMajor = 11;

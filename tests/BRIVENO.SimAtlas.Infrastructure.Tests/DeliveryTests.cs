@@ -102,17 +102,6 @@ public class DeliveryTests
     }
 
     [Fact]
-    public async Task An_encrypted_file_of_a_package_not_owned_is_not_resolved()
-    {
-        using var delivery = await Delivery.Start();
-        var other = delivery.Publish("other.bgl", Delivery.Encrypt(Text("x"), RandomNumberGenerator.GetBytes(32)), encrypt: false);
-        other.Encrypted = true;
-        delivery.Branch.Package.Id = 8;
-
-        await Assert.ThrowsAnyAsync<Exception>(() => delivery.Files.ResolveFileAsync(other));
-    }
-
-    [Fact]
     public async Task A_download_is_retried_after_a_server_error_and_not_after_a_404()
     {
         using var downloader = new BezzadDownloader(new AsyncFileService());

@@ -387,7 +387,7 @@ namespace BRIVENO.SimAtlas.Application.Services
         /// Determines the version of a simulator by checking its process name.
         /// </summary>
         /// <param name="process">The process to check.</param>
-        /// <returns>The simulator version as MSFS_2020 or MSFS_2024, or null if it's another application.</returns>
+        /// <returns>The simulator version as MSFS2020 or MSFS2024, or null if it's another application.</returns>
         private SimulatorVersion? DetermineSimulatorVersion(Process process)
         {
             string processName = process.ProcessName;

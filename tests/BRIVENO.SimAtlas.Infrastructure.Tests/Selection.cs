@@ -41,7 +41,8 @@ internal sealed class Selection : IDisposable
         Environment.SetEnvironmentVariable("SIMATLAS_PUBLIC_CDN_URL", PublicCdn.Url);
 
         Layout = delivery.Publish("layout.json", "{\"layout\":true}"u8.ToArray());
-        var meta = new ReleaseMeta { CommunityContent = [new FolderNode(Folder) { Children = [Layout] }] };
+        var gsxProfile = delivery.Publish("eddm-brv.ini", "[section]"u8.ToArray());
+        var meta = new ReleaseMeta { CommunityContent = [new FolderNode(Folder) { Children = [Layout] }], GsxFiles = [gsxProfile] };
         delivery.WriteCdnFile("RELEASES/REL1/REL1.RMETA.GZ", Delivery.Gzip(JsonSerializer.SerializeToUtf8Bytes(meta)));
         // The drive shows the tree under the mount path; here real folders stand in for it.
         Directory.CreateDirectory(Path.Combine(delivery.Accounts.Env.MountPath, "MSFS2020", Folder));

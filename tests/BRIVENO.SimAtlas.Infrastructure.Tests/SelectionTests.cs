@@ -1,4 +1,5 @@
 using BRIVENO.SimAtlas.Domain.Models;
+using BRIVENO.SimAtlas.Infrastructure.Services;
 
 namespace BRIVENO.SimAtlas.Infrastructure.Tests;
 
@@ -16,6 +17,7 @@ public class SelectionTests
         Assert.Equal(Path.Combine(s.Delivery.Accounts.Env.MountPath, "MSFS2020", Selection.Folder), new DirectoryInfo(s.Link).LinkTarget);
         Assert.Equal(BranchStatus.Enabled, (await s.Selector.GetBranchStatus(branch, SimulatorVersion.MSFS2020)).Status);
         Assert.Equal("Stable", Assert.Single(s.Enabled.GetEnabledPackages(SimulatorVersion.MSFS2020)).BranchName);
+        Assert.Equal("[section]", File.ReadAllText(Path.Combine(GsxProfileService.ProfileFolder, "eddm-brv.ini")));
 
         Assert.True(await s.Selector.TryDisableBranch(branch, SimulatorVersion.MSFS2020));
 

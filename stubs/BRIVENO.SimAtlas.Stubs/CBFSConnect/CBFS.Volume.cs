@@ -16,6 +16,7 @@ public partial class CBFS
     private readonly Dictionary<long, (string Path, int ProcessId)> _handles = new();
     private readonly Dictionary<long, string> _routed = new();
     private readonly List<string> _mountingPoints = new();
+    private readonly Dictionary<string, string> _settings = new(StringComparer.OrdinalIgnoreCase);
     private string? _productGuid;
     private bool _storageCreated;
     private bool _mediaMounted;
@@ -48,7 +49,15 @@ public partial class CBFS
 
     public void Initialize(string productGuid) => _productGuid = productGuid;
 
-    public string Config(string configurationString) => string.Empty;
+    /// <summary>
+    /// "Name=Value" sets a setting; "Name" alone reads it back.
+    /// </summary>
+    public string Config(string configurationString)
+    {
+        var parts = configurationString.Split('=', 2);
+        if (parts.Length == 2) _settings[parts[0].Trim()] = parts[1].Trim();
+        return _settings.TryGetValue(parts[0].Trim(), out var value) ? value : string.Empty;
+    }
 
     /// <summary>
     /// Needs Initialize and the driver installed, as the real driver does.
@@ -91,6 +100,9 @@ public partial class CBFS
         _mediaMounted = _storageCreated = false;
     }
 
+    /// <summary>
+    /// The stand-in driver has no icons registered with it.
+    /// </summary>
     public bool IsIconRegistered(string iconId) => false;
 
     public void SetIcon(string iconId)

@@ -6,7 +6,14 @@ public partial class CBFS
 {
     private const int NotInstalled = 0;
     private const int Running = 4;
-    private const long StandInModuleVersion = (1L << 48) | (0L << 32) | (0L << 16) | 0L;
+    /// <summary>
+    /// The installed module is this stand-in, so its version is this assembly's, packed as four
+    /// 16-bit parts.
+    /// </summary>
+    private static readonly long StandInModuleVersion = PackVersion(typeof(CBFS).Assembly.GetName().Version ?? new Version(1, 0));
+
+    private static long PackVersion(Version v) =>
+        ((long)v.Major << 48) | ((long)Math.Max(v.Minor, 0) << 32) | ((long)Math.Max(v.Build, 0) << 16) | (long)Math.Max(v.Revision, 0);
 
     private static readonly object DriverLock = new();
     private static readonly Dictionary<string, long> InstalledDrivers = new(StringComparer.OrdinalIgnoreCase);

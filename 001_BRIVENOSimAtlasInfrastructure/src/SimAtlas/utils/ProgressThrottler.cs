@@ -9,19 +9,14 @@ namespace SimAtlas.utils;
 /// </summary>
 public class ProgressThrottler : IDisposable
 {
-    private readonly TimeSpan _interval;
+    private static readonly TimeSpan Interval = TimeSpan.FromMilliseconds(250);
     private readonly ConcurrentDictionary<string, DateTime> _lastReported = new();
-
-    public ProgressThrottler(TimeSpan? interval = null)
-    {
-        _interval = interval ?? TimeSpan.FromMilliseconds(250);
-    }
 
     public void ReportProgress(string key, FileDownloadDetails details, Action<FileDownloadDetails> callback)
     {
         var now = DateTime.UtcNow;
         var finished = details.TotalBytes > 0 && details.DownloadedBytes >= details.TotalBytes;
-        if (!finished && _lastReported.TryGetValue(key, out var last) && now - last < _interval)
+        if (!finished && _lastReported.TryGetValue(key, out var last) && now - last < Interval)
         {
             return;
         }

@@ -13,11 +13,10 @@ public class CdnToken
     {
     }
 
-    public CdnToken(string token, DateTime expiresAt, string baseUrl = "")
+    public CdnToken(string token, DateTime expiresAt)
     {
         Token = token;
         ExpiresAt = expiresAt;
-        BaseUrl = baseUrl;
     }
 
     public bool IsValid => !string.IsNullOrEmpty(Token) && DateTime.UtcNow < ExpiresAt;

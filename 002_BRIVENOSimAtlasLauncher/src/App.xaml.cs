@@ -129,8 +129,8 @@ using Application = System.Windows.Application;
 
                 // Step 7: Check for updates
                 currentStep = "Checking for updates";
-                // Awaited before the pipe server starts; an exception here ends startup through
-                // the catch below.
+                // Awaited before the pipe server starts; a failed check is logged by the update
+                // service and startup goes on.
                 await _updateService.CheckAndApplyUpdatesAsync(_autostart);
                 Log.Debug("OnStartup: Update check completed");
 

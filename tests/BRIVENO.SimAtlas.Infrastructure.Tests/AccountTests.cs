@@ -44,7 +44,7 @@ public class AccountTests
     public async Task A_second_device_needs_to_take_the_session_over()
     {
         var accounts = await Accounts.SignedIn();
-        var other = accounts.NewService(new AppEnvironmentService(TestEnvironment.NewFolder()));
+        var other = accounts.NewService(new AppEnvironmentService(Path.Combine(TestEnvironment.NewFolder(), "new profile")));
 
         var refused = await other.LoginAsync(Accounts.Email, Accounts.Password, storeLogin: false);
         Assert.True(refused.SessionActiveElsewhere);
@@ -52,6 +52,10 @@ public class AccountTests
 
         Assert.False((await accounts.Service.SendHeartbeatAsync())!.Active);
         Assert.Equal(SessionState.SessionTakenOver, accounts.Service.CurrentSessionState);
+
+        Assert.True((await accounts.Service.LoginAsync(Accounts.Email, Accounts.Password, false, overrideOldSession: true)).Success);
+        Assert.True((await other.LoginAsync(Accounts.Email, Accounts.Password, storeLogin: false)).SessionActiveElsewhere);
+        Assert.Equal(SessionState.Unauthenticated, other.CurrentSessionState);
     }
 
     [Fact]

@@ -26,6 +26,7 @@ internal static class AuthFileEntries
         {
             var entries = Load(path);
             entries[entry] = data;
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllBytes(path, JsonSerializer.SerializeToUtf8Bytes(entries));
         }
     }

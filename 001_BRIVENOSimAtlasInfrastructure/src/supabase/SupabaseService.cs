@@ -72,6 +72,7 @@ public class SupabaseService : ISupabaseService, ISupabaseKeyProvider
             if (!started)
             {
                 await _client.SignOut();
+                SetSessionState(SessionState.Unauthenticated);
                 return new LoginResult(false, "The account is in use on another device.", SessionActiveElsewhere: true);
             }
         }

@@ -16,23 +16,32 @@ public class UpdateService : IUpdateService
 
     public async Task CheckAndApplyUpdatesAsync(bool isAutostart)
     {
-        var manager = new UpdateManager(UpdateFeedUrl);
-        if (!manager.IsInstalled)
+        try
         {
-            Log.Information("Launcher is not installed through Velopack - skipping update check");
-            return;
-        }
+            var manager = new UpdateManager(UpdateFeedUrl);
+            if (!manager.IsInstalled)
+            {
+                Log.Information("Launcher is not installed through Velopack - skipping update check");
+                return;
+            }
 
-        var update = await manager.CheckForUpdatesAsync();
-        if (update == null)
+            var update = await manager.CheckForUpdatesAsync();
+            if (update == null)
+            {
+                Log.Information("Launcher is up to date ({Version})", manager.CurrentVersion);
+                return;
+            }
+
+            Log.Information("Downloading update {Version}", update.TargetFullRelease.Version);
+            await manager.DownloadUpdatesAsync(update);
+            // The restarted launcher keeps autostart mode, so it still waits for the simulator.
+            manager.ApplyUpdatesAndRestart(update.TargetFullRelease, isAutostart ? ["--autostart"] : []);
+        }
+        catch (Exception ex)
         {
-            Log.Information("Launcher is up to date ({Version})", manager.CurrentVersion);
-            return;
+            // As before a core app launch: an unreachable feed (offline, the placeholder address)
+            // doesn't stop the launcher.
+            Log.Warning(ex, "Update check failed - continuing without update");
         }
-
-        Log.Information("Downloading update {Version}", update.TargetFullRelease.Version);
-        await manager.DownloadUpdatesAsync(update);
-        // The restarted launcher keeps autostart mode, so it still waits for the simulator.
-        manager.ApplyUpdatesAndRestart(update.TargetFullRelease, isAutostart ? ["--autostart"] : []);
     }
 }

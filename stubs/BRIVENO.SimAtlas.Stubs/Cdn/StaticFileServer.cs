@@ -41,22 +41,34 @@ public sealed class StaticFileServer : IDisposable
             {
                 return;
             }
-            using var response = context.Response;
-            var path = Path.GetFullPath(Path.Combine(_root, Uri.UnescapeDataString(context.Request.Url!.AbsolutePath.TrimStart('/'))));
-            if (_token != null && context.Request.QueryString["token"] != _token)
+            try
             {
-                response.StatusCode = 403;
+                await ServeOneAsync(context);
             }
-            else if (!path.StartsWith(_root, StringComparison.Ordinal) || !File.Exists(path))
+            catch (Exception)
             {
-                response.StatusCode = 404;
+                // The client went away (for example a download cancelled on logout): serve the next.
             }
-            else
-            {
-                var content = await File.ReadAllBytesAsync(path);
-                response.ContentLength64 = content.Length;
-                await response.OutputStream.WriteAsync(content);
-            }
+        }
+    }
+
+    private async Task ServeOneAsync(HttpListenerContext context)
+    {
+        using var response = context.Response;
+        var path = Path.GetFullPath(Path.Combine(_root, Uri.UnescapeDataString(context.Request.Url!.AbsolutePath.TrimStart('/'))));
+        if (_token != null && context.Request.QueryString["token"] != _token)
+        {
+            response.StatusCode = 403;
+        }
+        else if (!path.StartsWith(_root, StringComparison.Ordinal) || !File.Exists(path))
+        {
+            response.StatusCode = 404;
+        }
+        else
+        {
+            var content = await File.ReadAllBytesAsync(path);
+            response.ContentLength64 = content.Length;
+            await response.OutputStream.WriteAsync(content);
         }
     }
 

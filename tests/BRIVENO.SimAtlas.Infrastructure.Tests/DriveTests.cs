@@ -124,9 +124,12 @@ public class DriveTests
         const string layout = "\\MSFS2020\\brv-airport-eddm\\layout.json";
         Assert.Equal("{\"layout\":true}", drive.Read(volume, layout, sim.Process.Id));
         await TestEnvironment.WaitUntil(() => drive.Monitor.IsSimulatorRunning);
+        // Raised after the drive's own handler, which was subscribed first.
+        var closed = new TaskCompletionSource();
+        drive.Monitor.SimulatorClosed += (_, _) => closed.TrySetResult();
 
         sim.Kill();
-        await TestEnvironment.WaitUntil(() => !drive.Monitor.IsSimulatorRunning);
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Equal(5, Assert.Throws<CBFSConnectException>(() => volume.OpenFile(layout, sim.Process.Id)).Code);
     }

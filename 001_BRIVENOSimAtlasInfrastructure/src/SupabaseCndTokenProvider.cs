@@ -30,13 +30,13 @@ public class SupabaseCndTokenProvider : ICdnTokenProvider, IDisposable
     }
 
     /// <summary>
-    /// Callers get the cached token while over a minute remains; otherwise the locked check
-    /// refreshes anything under five minutes.
+    /// Callers get the cached token while over five minutes remain; otherwise the locked check
+    /// refreshes it.
     /// </summary>
     public async Task<CdnToken> GetTokenAsync()
     {
         // Fast path: check if refresh needed
-        if (_token.IsValid && _token.ExpiresIn > TimeSpan.FromMinutes(1))
+        if (_token.IsValid && _token.ExpiresIn > TimeSpan.FromMinutes(5))
             return _token;
 
         await _tokenSemaphore.WaitAsync();

@@ -121,10 +121,9 @@ public class UserSettingsService : IUserSettingsService
             // does nothing.
             if (!this._currentSettings.Equals(newSettings))
             {
-                // The field is replaced before Save, so if Save throws, the new values stay
-                // current in memory but no SettingsChanged is raised.
-                this._currentSettings = newSettings;
+                // Current only after a successful save: if Save throws, the old values stay.
                 Save(newSettings);
+                this._currentSettings = newSettings;
                 OnSettingsChanged(new UserSettingsChangedEventArgs(newSettings));
             }
         }

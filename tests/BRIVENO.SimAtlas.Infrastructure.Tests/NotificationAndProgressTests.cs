@@ -12,6 +12,7 @@ public class NotificationAndProgressTests
         using var service = new NotificationService();
         var info = new Notification { Type = NotificationType.Info };
         var error = new Notification { Type = NotificationType.Error };
+        var warning = new Notification { Type = NotificationType.Warning };
         var expired = new Notification
         {
             Type = NotificationType.Warning,
@@ -21,14 +22,15 @@ public class NotificationAndProgressTests
         };
         service.AddNotification(info);
         service.AddNotification(error);
+        service.AddNotification(warning);
         service.AddNotification(expired);
-        Assert.Equal(3, service.NotificationCount);
+        Assert.Equal(4, service.NotificationCount);
 
         service.RemoveNotificationsByType(NotificationType.Error);
         Assert.Null(service.GetNotificationById(error.Id));
 
         await TestEnvironment.WaitUntil(() => service.GetNotificationById(expired.Id) == null, 8000);
-        Assert.Same(info, Assert.Single(service.Notifications));
+        Assert.Equal([info, warning], service.Notifications);
     }
 
     [Fact]

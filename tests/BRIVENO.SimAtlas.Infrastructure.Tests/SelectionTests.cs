@@ -43,6 +43,23 @@ public class SelectionTests
     }
 
     [Fact]
+    public async Task Status_is_checked_again_after_sign_in_and_for_siblings_after_enable_and_disable()
+    {
+        using var s = await Selection.Start();
+        var accounts = s.Delivery.Accounts.Service;
+        await accounts.LogoutAsync();
+        Assert.Equal(BranchEnableFailureType.AuthenticationRequired, (await s.Selector.GetBranchStatus(s.Branch("b-1"), SimulatorVersion.MSFS2020)).FailureType);
+        await accounts.LoginAsync(Accounts.Email, Accounts.Password, storeLogin: false);
+        Assert.Equal(BranchStatus.CanEnable, (await s.Selector.GetBranchStatus(s.Branch("b-2"), SimulatorVersion.MSFS2020)).Status);
+
+        await s.Selector.EnableBranch(s.Branch("b-1"), SimulatorVersion.MSFS2020);
+        Assert.Equal(BranchEnableFailureType.ConflictingBranch, (await s.Selector.GetBranchStatus(s.Branch("b-2"), SimulatorVersion.MSFS2020)).FailureType);
+
+        Assert.True(await s.Selector.TryDisableBranch(s.Branch("b-1"), SimulatorVersion.MSFS2020));
+        Assert.Equal(BranchStatus.CanEnable, (await s.Selector.GetBranchStatus(s.Branch("b-2"), SimulatorVersion.MSFS2020)).Status);
+    }
+
+    [Fact]
     public async Task A_disable_is_queued_while_the_simulator_runs_and_done_when_it_closes()
     {
         using var s = await Selection.Start();

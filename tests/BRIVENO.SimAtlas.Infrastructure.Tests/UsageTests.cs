@@ -21,7 +21,7 @@ public class UsageTests
     }
 
     [Fact]
-    public async Task Approaching_an_enabled_airport_is_counted_once_per_approach_and_logged()
+    public async Task Approaching_an_enabled_airport_is_counted_once_per_approach_or_flight_and_logged()
     {
         using var s = await Selection.Start();
         await s.Selector.EnableBranch(s.Branch("b-1"), SimulatorVersion.MSFS2020);
@@ -47,11 +47,17 @@ public class UsageTests
             Assert.Single(log);
             Assert.Equal(11, (int)JsonNode.Parse(log[0])!["airportId"]!);
 
-            Fly(48.5, 11.79, 500);
+            Fly(48.5, 11.79, 3000);
             await Task.Delay(300);
             Fly(48.36, 11.79, 500);
             await TestEnvironment.WaitUntil(() => log.Count == 2);
-            Assert.Equal(2, usage.GetPackageUsages(SimulatorVersion.MSFS2020).Single().UsageCount);
+
+            SimulatedSimulator.Stop();
+            await TestEnvironment.WaitUntil(() => simConnect.ConnectedSimulator == null);
+            SimulatedSimulator.Running = true;
+            Fly(48.36, 11.79, 500);
+            await TestEnvironment.WaitUntil(() => log.Count == 3, 30000);
+            Assert.Equal(3, usage.GetPackageUsages(SimulatorVersion.MSFS2020).Single().UsageCount);
         }
         finally
         {

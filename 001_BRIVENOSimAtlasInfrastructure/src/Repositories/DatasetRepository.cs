@@ -147,7 +147,6 @@ namespace BRIVENO.SimAtlas.Infrastructure.Repositories
                     ?? throw new JsonException("Failed to deserialize developers.");
                 var newAreas = JsonSerializer.Deserialize<List<Area>>(areasStream)
                     ?? throw new JsonException("Failed to deserialize areas.");
-                _developers = newDevelopers ?? throw new JsonException("Failed to deserialize developers.");
                 // Empty packages, airports or developers abort the update, while an empty areas
                 // list is accepted.
                 if (newPackages.Count == 0)
@@ -249,12 +248,13 @@ namespace BRIVENO.SimAtlas.Infrastructure.Repositories
                 // Update repository data
                 lock (_syncRoot)
                 {
-                    // The three lists are swapped in one lock so readers never pair new packages
-                    // with old airports or areas. Any throw before this point leaves the
+                    // The four lists are swapped in one lock so readers never pair new packages
+                    // with old airports, areas or developers. Any throw before this point leaves the
                     // previously loaded lists in place.
                     _packages = newPackages;
                     _airports = newAirports;
                     _areas = newAreas;
+                    _developers = newDevelopers;
                 }
                 // Invalidate caches
                 if (DatasetUpdated != null)

@@ -289,12 +289,10 @@ public class ApplicationLifecycleService : IApplicationLifecycleService
                 _logger.LogWarning(ex, "Failed to perform garbage collection");
             }
 
-            // Only reset to Idle if we're not overriding a more specific state
-            if (originalState == ApplicationLifecycleState.Cleanup)
+            // Back to the state it started from, unless logout or shutdown decides the final state
+            if (originalState != ApplicationLifecycleState.LoggingOut && originalState != ApplicationLifecycleState.Shutdown)
             {
-                // The original state is Cleanup only when a cleanup was already under way; a
-                // cleanup started from Idle stays at Cleanup afterwards.
-                UpdateState(ApplicationLifecycleState.Idle, "Resource cleanup completed successfully");
+                UpdateState(originalState, "Resource cleanup completed successfully");
             }
 
             _logger.LogInformation("Application resource cleanup completed successfully");
@@ -303,10 +301,10 @@ public class ApplicationLifecycleService : IApplicationLifecycleService
         {
             _logger.LogError(ex, "Error occurred during resource cleanup");
             
-            // Only reset to Idle if we're not overriding a more specific state
-            if (originalState == ApplicationLifecycleState.Cleanup)
+            // Back to the state it started from, unless logout or shutdown decides the final state
+            if (originalState != ApplicationLifecycleState.LoggingOut && originalState != ApplicationLifecycleState.Shutdown)
             {
-                UpdateState(ApplicationLifecycleState.Idle, "Resource cleanup completed with errors", ex);
+                UpdateState(originalState, "Resource cleanup completed with errors", ex);
             }
             
             // Unlike LogoutAsync, this rethrows, so a direct caller must handle the failure while

@@ -603,9 +603,6 @@ public class LocalCacheService : ILocalCacheService
                         {
                             Log.Warning("Skipping folder with invalid package ID format: {FolderName}",
                                 packageFolder.Name);
-                            // This increment and the one in finally both run for the same folder,
-                            // so progress can reach 100 before the loop ends.
-                            processedFolders++;
                             continue;
                         }
 

@@ -83,9 +83,8 @@ public class NotificationService : INotificationService, IDisposable
             // Remove existing AutoDismiss notifications of the same type before adding the new one
             if (notification.AutoDismiss)
             {
-                // Only one auto-dismiss notification per type is kept, but this also removes
-                // notifications of the same type that do not auto-dismiss.
-                RemoveNotificationsByTypeInternal(notification.Type);
+                foreach (var existing in _notifications.Where(n => n.Type == notification.Type && n.AutoDismiss).ToList())
+                    RemoveNotificationInternal(existing);
             }
 
             _notifications.Add(notification);

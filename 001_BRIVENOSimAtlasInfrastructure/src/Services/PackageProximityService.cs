@@ -77,9 +77,9 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
                 _nearbyAirports.Clear();
             }
 
-            // Only flight at or below 1500 ft counts toward airport proximity. Above that height,
-            // latches are not removed by distance either.
-            if (data.Height_ft > ProximityHeightThresholdFt) return;
+            // Only flight at or below 1500 ft counts toward airport proximity and area usage; the
+            // latches are removed by distance at any height.
+            var low = data.Height_ft <= ProximityHeightThresholdFt;
 
             foreach (var (airport, package) in _trackedAirports)
             {
@@ -90,7 +90,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
 
                 // The trigger zone ends at 3 km and the release needs more than 6 km. The 3 to 6
                 // km band is hysteresis, so hovering near the edge does not fire again.
-                if (distanceMeters < ProximityThresholdMeters && _nearbyAirports.ContainsKey(airport) == false)
+                if (low && distanceMeters < ProximityThresholdMeters && _nearbyAirports.ContainsKey(airport) == false)
                 {
                     _nearbyAirports[airport] = package;
                     Log.Debug("Proximity trigger: Within {0}m of airport {1} ({2}). Triggering package ID {3}",
@@ -119,7 +119,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
 
             // Area usage is passed on every low update; any radius test is left to the tracking
             // service.
-            if (_trackedAreas.Any() && _simulatorDataService.ConnectedSimulator.HasValue)
+            if (low && _trackedAreas.Any() && _simulatorDataService.ConnectedSimulator.HasValue)
             {
                 _usageTrackingService.RecordAreaSceneryUsage(data, _trackedAreas, _simulatorDataService.ConnectedSimulator.Value);
             }
@@ -134,6 +134,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
             {
                 _trackedAirports.Clear();
                 _trackedAreas.Clear();
+                _nearbyAirports.Clear();
                 return;
             }
 
@@ -144,8 +145,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
                 .Where(b => b.Package.Airports.Any())
                 .SelectMany(b => b.Package.Airports.Select(a => new { Airport = a, Package = b.Package }));
 
-            // The airport set is rebuilt, but _nearbyAirports is kept, so latches carry over
-            // across reconnects.
+            // The airport set is rebuilt; the latches were dropped at the disconnect before.
             _trackedAirports.Clear();
 
             foreach (var airportPackage in allAirprots)

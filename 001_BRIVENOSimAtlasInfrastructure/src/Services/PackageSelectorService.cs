@@ -36,9 +36,9 @@ public class PackageSelectorService : IPackageSelectorService {
         {SimulatorVersion.MSFS2024, []}
     };
     /// <summary>
-    /// Caches validation results per branch and simulator. Entries are cleared when that simulator
-    /// starts or closes, and one entry is dropped when its branch is disabled, so a stale CanEnable
-    /// or CannotEnable can survive until one of those happens.
+    /// Caches validation results per branch and simulator. The entries of a simulator are cleared
+    /// when it starts or closes and when one of its branches is enabled or disabled; all entries
+    /// are cleared when the session state changes.
     /// </summary>
     private readonly Dictionary<(string BranchId, SimulatorVersion SimulatorVersion), BranchStatusResult> _branchStatusCache = new();
     public ConcurrentDictionary<SimulatorVersion, FolderNode> ReleaseTrees { get; } = new();
@@ -176,8 +176,7 @@ public class PackageSelectorService : IPackageSelectorService {
 
         }
 
-        // The result is cached even when it is CannotEnable, so a failure such as "Authentication
-        // required" keeps being returned until the cache entry is cleared.
+        // The result is cached even when it is CannotEnable, until the cache entry is cleared.
         var status = await ValidateBranchEnable(branch, simulatorVersion);
         _branchStatusCache[cacheKey] = status;
         return status;
@@ -508,10 +507,10 @@ public class PackageSelectorService : IPackageSelectorService {
                         branch.Name, simulatorVersion);
                 }
 
-                var cacheKey = (branch.Id, simulatorVersion);
-                // The cache is overwritten with Enabled so a stale CanEnable cannot be returned
-                // for this key.
-                _branchStatusCache[cacheKey] = BranchStatusResult.Enabled();
+                // The cached statuses of this simulator are dropped, since a sibling branch's
+                // CanEnable is stale now.
+                foreach (var key in _branchStatusCache.Keys.Where(k => k.SimulatorVersion == simulatorVersion).ToList())
+                    _ = _branchStatusCache.Remove(key);
 
                 if (BranchUsageStatusChanged != null) {
                     var eventArgs = new BranchStateChangedEventArgs(branch, simulatorVersion, BranchStatusResult.Enabled(), null);
@@ -549,10 +548,10 @@ public class PackageSelectorService : IPackageSelectorService {
 
             _enabledBranches[simulatorVersion].Remove(branch);
 
-            var cacheKey = (branch.Id, simulatorVersion);
-            // The cache entry is dropped so the next GetBranchStatus revalidates, since this
-            // branch's status has become unknown.
-            _ = _branchStatusCache.Remove(cacheKey);
+            // The cached statuses of this simulator are dropped so the next GetBranchStatus
+            // revalidates, since this branch's and its siblings' statuses have become unknown.
+            foreach (var key in _branchStatusCache.Keys.Where(k => k.SimulatorVersion == simulatorVersion).ToList())
+                _ = _branchStatusCache.Remove(key);
 
             var releaseMeta = await DatasetRepository.GetReleaseMeta(branch);
             if (ReleaseTrees.TryGetValue(simulatorVersion, out var targetTreeNode2)) {
@@ -870,6 +869,7 @@ public class PackageSelectorService : IPackageSelectorService {
     /// fire-and-forget.
     /// </summary>
     private void OnSessionStateChanged(object? sender, SessionStateChangedEventArgs e) {
+        _branchStatusCache.Clear();
         if (e.NewState != SessionState.Authenticated) {
             // Snapshots are taken because DisableBranch removes entries from these sets while the
             // loop runs.

@@ -114,10 +114,9 @@ public class UISettingsService : IUISettingsService
 			// the event.
 			if (!_currentSettings.Equals(newSettings))
 			{
-				// Set before saving: if Save throws, Current already holds the new settings but no
-				// event is raised.
-				_currentSettings = newSettings;
+				// Current only after a successful save: if Save throws, the old settings stay.
 				Save(newSettings);
+				_currentSettings = newSettings;
 				OnSettingsChanged(new UISettingsChangedEventArgs(newSettings));
 			}
 		}

@@ -70,7 +70,7 @@ public class DriveTests
     }
 
     [Fact]
-    public async Task The_drive_mounts_only_with_the_driver_installed_and_unmounts()
+    public async Task The_drive_mounts_only_with_the_driver_installed_lists_completely_and_unmounts()
     {
         File.WriteAllText(Cab, "driver package");
         CbfsHelpers.UninstallDriver(Cab);
@@ -80,7 +80,8 @@ public class DriveTests
         Assert.Equal(0, CbfsHelpers.InstallDriver(Cab));
         Assert.NotEqual(0, CbfsHelpers.CheckDriverVersion());
         Assert.Equal(0, drive.Mount.Mount());
-        Assert.NotNull(CBFS.FindMounted(drive.MountingPoint));
+        var listing = Task.Run(() => CBFS.FindMounted(drive.MountingPoint)!.ListDirectory("\\MSFS2020\\brv-airport-eddm"));
+        Assert.Equal(["manifest.json", "layout.json", "scenery.bgl"], await listing.WaitAsync(TimeSpan.FromSeconds(10)));
 
         Assert.Equal(0, drive.Mount.Unmount());
         Assert.Null(CBFS.FindMounted(drive.MountingPoint));
@@ -110,6 +111,9 @@ public class DriveTests
 
         using var self = Process.GetCurrentProcess();
         drive.Mount.AddGrantedProcess(self);
+        var held = volume.OpenFile(folder + "layout.json", self.Id);
+        Assert.Equal(5, Assert.Throws<CBFSConnectException>(() => volume.OpenFile(folder + "layout.json", stranger)).Code);
+        volume.CloseFile(held);
         Assert.Equal("{\"layout\":true}", drive.Read(volume, folder + "layout.json", self.Id));
         Assert.Equal("encrypted scenery", drive.Read(volume, folder + "scenery.bgl", self.Id));
     }

@@ -43,8 +43,9 @@ public class SimulatorMonitorTests
         var env = new SimulatorEnviromentService(new UserSettingsService(new AppEnvironmentService(TestEnvironment.NewFolder())));
         using var monitor = new SimulatorMonitorService(env);
         var launched = new TaskCompletionSource<SimulatorVersion>();
+        var launches = 0;
         var closed = new TaskCompletionSource<SimulatorVersion>();
-        monitor.SimulatorLaunched += (_, e) => launched.TrySetResult(e.Simulator!.Value);
+        monitor.SimulatorLaunched += (_, e) => { launches++; launched.TrySetResult(e.Simulator!.Value); };
         monitor.SimulatorClosed += (_, e) => closed.TrySetResult(e.Simulator!.Value);
         monitor.StartMonitoring(100);
 
@@ -52,9 +53,14 @@ public class SimulatorMonitorTests
         Assert.Equal(SimulatorVersion.MSFS2020, await launched.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.True(monitor.IsSimulatorRunning);
         Assert.True(monitor.SimulatorHasBeenRunning(SimulatorVersion.MSFS2020));
+        using var relaunch = new FakeSimulator();
+        await TestEnvironment.WaitUntil(() => launches == 2);
+        Assert.Equal(SimulatorVersion.MSFS2020, Assert.Single(monitor.RunningSimulators).Key);
 
         sim.Kill();
+        relaunch.Kill();
         Assert.Equal(SimulatorVersion.MSFS2020, await closed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.False(monitor.IsSimulatorRunning);
+        await TestEnvironment.WaitUntil(() => !monitor.IsSimulatorRunning);
+        Assert.Null(monitor.RunningSimulator);
     }
 }

@@ -79,8 +79,8 @@ namespace BRIVENO.SimAtlas.Infrastructure.NamedPipe
         }
 
         /// <summary>
-        /// Loops until connected or cancelled; an IOException waits ReconnectDelayMilliseconds and
-        /// tries again, and any other error is rethrown.
+        /// Loops until connected or cancelled; an IOException or a timeout waits
+        /// ReconnectDelayMilliseconds and tries again, and any other error is rethrown.
         /// </summary>
         private async Task EnsureConnectedAsync(CancellationToken token)
         {
@@ -118,8 +118,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.NamedPipe
                     try
                     {
                         // Each attempt waits at most 5000 ms for the server; a timeout shows up as
-                        // TimeoutException, which is not IOException, so it leaves the loop
-                        // through the general catch and is rethrown.
+                        // TimeoutException and is retried like an IOException.
                         await tempClient.ConnectAsync(5000, token);
 
                         _writer = new StreamWriter(tempClient) { AutoFlush = true };
@@ -132,7 +131,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.NamedPipe
                         Connected?.Invoke(this, EventArgs.Empty);
                         return;
                     }
-                    catch (IOException) // Pipe server might not be running yet
+                    catch (Exception ex) when (ex is IOException or TimeoutException) // Pipe server might not be running yet
                     {
                         attempt++;
                         Log.Warning($"[{_targetPipe} Client] Connection attempt {attempt} failed. Retrying in {ReconnectDelayMilliseconds}ms...");

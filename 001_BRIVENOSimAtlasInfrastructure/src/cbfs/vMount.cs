@@ -72,6 +72,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
 
         private readonly ConcurrentDictionary<int, GrantedProcessInfo> _grantedProcesses = [];
         private readonly HashSet<(int pid, string fileName)> _loggedRejections = [];
+        private bool _handlersSubscribed;
 
         private IFileRepository _repository;
         private ISimulatorMonitorService _simulatorMonitorService;
@@ -227,6 +228,10 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
             _cbfsConn.Config("SectorSize=" + 512.ToString());
             _cbfsConn.FireAllOpenCloseEvents = true;
             _cbfsConn.ProcessRestrictionsEnabled = false;
+            _cbfsConn.UseAlternateDataStreams = false;
+            // Every Mount() runs this setup, but the handlers are subscribed once.
+            if (_handlersSubscribed) return;
+            _handlersSubscribed = true;
 
             _cbfsConn.OnMount += CBMount;
             _cbfsConn.OnUnmount += CBUnmount;
@@ -246,8 +251,6 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
             _cbfsConn.OnReadFile += CBReadFile;
             _cbfsConn.OnWriteFile += CBWriteFile;
             _cbfsConn.OnIsDirectoryEmpty += CBIsDirectoryEmpty;
-
-            _cbfsConn.UseAlternateDataStreams = false;
         }
 
         #region CBFS Event Handlers
@@ -355,26 +358,24 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
             try
             {
                 // A non-zero FileContext means the file already has an open handle, so the
-                // existing context is reused instead of fetching and opening the content again.
+                // existing context is reused instead of fetching and opening the content again,
+                // after the same access check as a first open.
                 if (e.FileContext != nint.Zero)
                 {
+                    if (!IsManifestFile(e.FileName) && !ValidateProcessAccess(e.HandleInfo))
+                    {
+                        LogRejectedAccess(e.HandleInfo, e.FileName);
+                        e.ResultCode = 5;
+                        return;
+                    }
                     // Open Handles to Files which are already opened extend the lifetime of the handle
                     ctw = (ContextWrapper)GCHandle.FromIntPtr(e.FileContext)!.Target!;
                     if (ctw is not null)
                     {
-                        // A routed context is not counted: the counter is never raised for routed
-                        // opens, so CBCloseFile only frees its handle once OpenCount is 1.
-                        if (ctw.RouteToFile)
-                        {
-                            return;
-                        }
-                        else
-                        {
-                            // Every extra open must raise the counter, because CBCloseFile frees
-                            // the GCHandle and closes the shared stream only when OpenCount
-                            // reaches 1.
-                            ctw.IncrementCounter();
-                        }
+                        // Every extra open, routed or not, must raise the counter, because
+                        // CBCloseFile frees the GCHandle and closes the shared stream only when
+                        // OpenCount reaches 1.
+                        ctw.IncrementCounter();
                     }
                     return;
                 }
@@ -455,6 +456,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                             if (_cbfsConn.RouteToFile(e.FileInfo, RequestedFile, 1))
                             {
                                 ctw.RouteToFile = true;
+                                ctw.IncrementCounter();
                                 ctw.node = fileNode;
                                 // The wrapper is pinned by a GCHandle whose pointer becomes the
                                 // CBFS file context. It stays allocated until CBCloseFile frees
@@ -1049,7 +1051,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
             catch (CBFSConnectException ex)
             {
                 Log.Error(ex, "Error: " + ex.Message);
-                return;
+                throw;
             }
         }
 

@@ -94,12 +94,21 @@ public sealed class OnDemandDecryptionStreamNI : OnDemandDecryptionStream
         }
     }
 
-    public override long Seek(long offset, SeekOrigin origin) => _position = origin switch
+    /// <summary>
+    /// A position past the end throws ArgumentOutOfRangeException, which the drive reports as end
+    /// of file.
+    /// </summary>
+    public override long Seek(long offset, SeekOrigin origin)
     {
-        SeekOrigin.Begin => offset,
-        SeekOrigin.Current => _position + offset,
-        _ => Length + offset
-    };
+        var position = origin switch
+        {
+            SeekOrigin.Begin => offset,
+            SeekOrigin.Current => _position + offset,
+            _ => Length + offset
+        };
+        if (position > Length) throw new ArgumentOutOfRangeException(nameof(offset));
+        return _position = position;
+    }
 
     public override void Flush()
     {

@@ -55,7 +55,7 @@ namespace BRIVENO.SimAtlas.Application.Services
             get
             {
                 ThrowIfDisposed();
-                return _runningSimulator;
+                return _runningProcesses.Count > 0 ? _runningSimulator : null;
             }
         }
 
@@ -67,9 +67,10 @@ namespace BRIVENO.SimAtlas.Application.Services
             get
             {
                 ThrowIfDisposed();
-                // Two running processes of the same edition make ToDictionary throw
-                // ArgumentException on the duplicate key.
-                return _runningProcesses.ToDictionary(kvp => kvp.Value.Version, kvp => kvp.Value);
+                // One entry per edition: of two processes (an old one still exiting and a
+                // relaunch), a verified one is preferred.
+                return _runningProcesses.Values.GroupBy(p => p.Version)
+                    .ToDictionary(g => g.Key, g => g.FirstOrDefault(p => p.IsVerified) ?? g.First());
             }
         }
 
@@ -286,8 +287,8 @@ namespace BRIVENO.SimAtlas.Application.Services
                                 // above.
                                 _runningProcesses.TryAdd(process.Id, simProcess);
 
-                                // This holds the most recently launched edition. Closing a
-                                // simulator leaves it set, and only StopMonitoring clears it.
+                                // This holds the most recently launched edition; it is reported
+                                // only while a simulator is tracked.
                                 _runningSimulator = version;
                                 _simulatorsRunDuringSession.Add(version.Value);
 

@@ -294,17 +294,10 @@ public partial class InitialSetupViewModel : ObservableObject
                 // Integer division rounds down to whole GiB. For example, 53,687,091,200 bytes
                 // gives 50, which is not low. One byte less gives 49, which is low.
                 long availableGb = driveInfo.AvailableFreeSpace / (1024 * 1024 * 1024);
-                if (availableGb < 50)
-                {
-                    // LowSpace is only ever set to true and GbAvail only when space is sufficient.
-                    // A later path on a roomier drive leaves the earlier flag and value as they
-                    // were.
-                    LowSpace = true;
-                }
-                else
-                {
-                    GbAvail = (int)availableGb;
-                }
+                // Both are set from the free space each time, so the warning and the figure
+                // always describe the same drive.
+                LowSpace = availableGb < 50;
+                GbAvail = (int)availableGb;
 
             }
         }

@@ -386,8 +386,6 @@ public partial class LauncherViewModel : ObservableObject
                 Log.Information("JumpToInitialSetup: Already configured - launching core application");
                 try
                 {
-                    // On this path the window is not hidden before launching, unlike the
-                    // SetupSaved handler.
                     if (LaunchCoreApplication == null)
                     {
                         Log.Warning("JumpToInitialSetup: LaunchCoreApplication is null - cannot launch core application");
@@ -399,6 +397,8 @@ public partial class LauncherViewModel : ObservableObject
                         return;
                     }
 
+                    // The window is hidden before launching, as in the SetupSaved handler.
+                    HideWindow?.Invoke();
                     LaunchCoreApplication.Invoke();
                     Log.Debug("JumpToInitialSetup: Core application launch invoked successfully");
                 }

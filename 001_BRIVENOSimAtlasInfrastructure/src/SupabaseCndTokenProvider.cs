@@ -18,7 +18,19 @@ public class SupabaseCndTokenProvider : ICdnTokenProvider, IDisposable
 
         // The first check runs one minute after construction, then every minute, and refreshes
         // when under five minutes remain.
-        _refreshTimer = new Timer(async _ => await RefreshTokenIfNeededAsync(), null, _checkInterval, _checkInterval);
+        // A failed refresh is left to the next check: thrown from this callback, it would end the
+        // process.
+        _refreshTimer = new Timer(async _ =>
+        {
+            try
+            {
+                await RefreshTokenIfNeededAsync();
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Warning(ex, "CDN token refresh failed");
+            }
+        }, null, _checkInterval, _checkInterval);
     }
 
     private async Task RefreshTokenIfNeededAsync()

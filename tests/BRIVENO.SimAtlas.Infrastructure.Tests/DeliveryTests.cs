@@ -150,6 +150,25 @@ public class DeliveryTests
     }
 
     [Fact]
+    public async Task Disposing_the_manager_cancels_active_and_queued_downloads()
+    {
+        var held = new TaskCompletionSource();
+        using var server = new TestHttp((_, _) => held.Task);
+        var downloader = new BezzadDownloader(new AsyncFileService());
+        var folder = TestEnvironment.NewFolder();
+        var downloads = Enumerable.Range(1, 7)
+            .Select(i => downloader.DownloadFileAsync(server.Url + i, Path.Combine(folder, i.ToString()), new DownloadOptions())).ToList();
+        await TestEnvironment.WaitUntil(() => server.Requests == 5);
+
+        downloader.Dispose();
+
+        foreach (var download in downloads)
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => download.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+    }
+
+    [Fact]
     public async Task A_bundle_is_extracted_into_the_cache()
     {
         using var delivery = await Delivery.Start();

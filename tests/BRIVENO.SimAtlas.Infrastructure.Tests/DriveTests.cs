@@ -116,6 +116,13 @@ public class DriveTests
         volume.CloseFile(held);
         Assert.Equal("{\"layout\":true}", drive.Read(volume, folder + "layout.json", self.Id));
         Assert.Equal("encrypted scenery", drive.Read(volume, folder + "scenery.bgl", self.Id));
+
+        // Reads of one open file at once each get their own range.
+        var scenery = volume.OpenFile(folder + "scenery.bgl", self.Id);
+        var read = new char[4000];
+        Parallel.For(0, read.Length, i => read[i] = (char)volume.ReadFile(scenery, i % 17, 1).Single());
+        volume.CloseFile(scenery);
+        Assert.Equal(Enumerable.Range(0, read.Length).Select(i => "encrypted scenery"[i % 17]), read);
     }
 
     [Fact]

@@ -31,6 +31,13 @@ public class NotificationAndProgressTests
 
         await TestEnvironment.WaitUntil(() => service.GetNotificationById(expired.Id) == null, 8000);
         Assert.Equal([info, warning], service.Notifications);
+
+        // Without a context, auto-dismiss adds from many threads at once each replace the last.
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Factory.StartNew(() =>
+        {
+            for (var i = 0; i < 5000; i++) service.AddNotification(new Notification { Type = NotificationType.Success, AutoDismiss = true });
+        }, TaskCreationOptions.LongRunning)));
+        Assert.Single(service.GetNotificationsByType(NotificationType.Success));
     }
 
     [Fact]

@@ -187,9 +187,19 @@ public class BezzadDownloader : IDownloadManager, IDisposable
         {
           // Process multiple items concurrently using the queue processor semaphore
           // This allows parallel processing with proper priority ordering
-          await _queueProcessorSemaphore.WaitAsync(cancellationToken);
+          try
+          {
+            await _queueProcessorSemaphore.WaitAsync(cancellationToken);
+          }
+          catch (OperationCanceledException)
+          {
+            // The dequeued item is cancelled rather than dropped, so its caller stops waiting
+            workItem.TaskCompletionSource.TrySetCanceled();
+            throw;
+          }
 
-          // Process in background without blocking the queue loop
+          // Process in background without blocking the queue loop. The task is started even after
+          // cancellation, so ProcessWorkItemAsync completes the item and releases the slot.
           _ = Task.Run(async () =>
           {
             try
@@ -200,7 +210,7 @@ public class BezzadDownloader : IDownloadManager, IDisposable
             {
               _queueProcessorSemaphore.Release();
             }
-          }, cancellationToken);
+          });
         }
         else
         {
@@ -969,6 +979,15 @@ public class BezzadDownloader : IDownloadManager, IDisposable
       {
         // Cancel all ongoing tasks with grace period
         _shutdownCts.Cancel();
+
+        // Items still queued are cancelled too, so no caller waits on them
+        foreach (var queue in _priorityQueues.Values)
+        {
+          while (queue.TryDequeue(out var queuedItem))
+          {
+            queuedItem.TaskCompletionSource.TrySetCanceled();
+          }
+        }
 
         // Wait for download tasks to complete gracefully
         var activeTasks = _downloadTasks.Values.ToArray();

@@ -128,8 +128,9 @@ public class NamedPipeServer : INamedPipeServer, IDisposable
                 await server.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
                 ClientConnected?.Invoke(this, EventArgs.Empty);
 
-                // Handle client in background without blocking the server loop
-                _ = Task.Run(() => HandleClientAsync(server, cancellationToken), cancellationToken);
+                // Handle client in background without blocking the server loop. The task starts
+                // even after cancellation, so HandleClientAsync always disposes the pipe.
+                _ = Task.Run(() => HandleClientAsync(server, cancellationToken));
             }
             catch (OperationCanceledException)
             {

@@ -26,7 +26,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
         
         public event Action<string, string, FileDownloadDetails>? BundleDownloadProgressChanged;
         
-        private readonly ConcurrentDictionary<string, Task<(bool success, Exception? error)>> _activeBundleDownloads = new();
+        private readonly ConcurrentDictionary<string, Lazy<Task<(bool success, Exception? error)>>> _activeBundleDownloads = new();
 
         public BundleDownloadService(
             IRemoteFileFetcher remoteFileFetcher,
@@ -95,22 +95,22 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
 
             var bundleKey = GetBundleKey(branch.ReleaseName, bundleName);
             
-            // Concurrent callers asking for the same release and bundle share one extraction task.
-            // Only the first caller's file node list is used for that run.
-            var extractTask = _activeBundleDownloads.GetOrAdd(bundleKey, _ => 
-                InternalDownloadAndExtractBundleWithErrorAsync(bundleKey, bundleName, fileNodesList, branch));
+            // Concurrent callers asking for the same release and bundle share one extraction task,
+            // which the Lazy starts once. Only the first caller's file node list is used for that run.
+            var extractTask = _activeBundleDownloads.GetOrAdd(bundleKey, _ => new(() =>
+                InternalDownloadAndExtractBundleWithErrorAsync(bundleKey, bundleName, fileNodesList, branch)));
                 
             try
             {
-                return await extractTask;
+                return await extractTask.Value;
             }
             finally
             {
-                // Every caller that awaited the shared task removes the key once it completes. A
-                // failed run is therefore not cached, and the next request starts a new attempt.
-                // Later successful requests are answered by the extracted-bundle check above
-                // instead.
-                _activeBundleDownloads.TryRemove(bundleKey, out _);
+                // Every caller that awaited the shared task removes its entry once it completes,
+                // but not a newer run's. A failed run is therefore not cached, and the next
+                // request starts a new attempt. Later successful requests are answered by the
+                // extracted-bundle check above instead.
+                _activeBundleDownloads.TryRemove(KeyValuePair.Create(bundleKey, extractTask));
             }
         }
 

@@ -237,7 +237,8 @@ public class NotificationService : INotificationService, IDisposable
 
     /// <summary>
     /// With a context, the work is queued and runs later, so changes are not yet visible when the
-    /// public method returns.
+    /// public method returns. Without one, it runs at once under a lock, since callers and timer
+    /// ticks then change the collection from their own threads.
     /// </summary>
     private void PostToContext(Action action)
     {
@@ -248,7 +249,10 @@ public class NotificationService : INotificationService, IDisposable
         }
         else
         {
-            action();
+            lock (_notifications)
+            {
+                action();
+            }
         }
     }
 

@@ -199,7 +199,17 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
             {
                 // Use multiple padding schemes for better compatibility
                 using var decryptRsa = RSA.Create();
-                decryptRsa.ImportParameters(decryptRsaCsp.ExportParameters(true)); // includes private key
+                var privateKey = decryptRsaCsp.ExportParameters(true); // includes private key
+                try
+                {
+                    decryptRsa.ImportParameters(privateKey);
+                }
+                finally
+                {
+                    // The exported copy is zeroed at once, so the private key stays only in decryptRsa
+                    foreach (var part in new[] { privateKey.D, privateKey.P, privateKey.Q, privateKey.DP, privateKey.DQ, privateKey.InverseQ })
+                        CryptographicOperations.ZeroMemory(part);
+                }
                 
                 var keySize = decryptRsa.KeySize;
                 

@@ -63,7 +63,7 @@ public class BunnyFileFetcher : IRemoteFileFetcher, IBranchLifecycleService, IDi
         if (fileExists)
         {
             // Without an expected hash, any existing file is accepted as is.
-            bool isValid = expectedHash == null || await Task.Run(() => HashVerifier.VerifyFileHash(targetPath, expectedHash, throwOnMismatch: true, logHashes: true));
+            bool isValid = expectedHash == null || await Task.Run(() => HashVerifier.VerifyFileHash(targetPath, expectedHash, throwOnMismatch: false, logHashes: true));
 
             if (isValid)
                 return;
@@ -137,7 +137,7 @@ public class BunnyFileFetcher : IRemoteFileFetcher, IBranchLifecycleService, IDi
         {
             if (expectedHash != null)
             {
-                bool isValid = await Task.Run(() => HashVerifier.VerifyFileHash(targetPath, expectedHash, throwOnMismatch: true, logHashes: true));
+                bool isValid = await Task.Run(() => HashVerifier.VerifyFileHash(targetPath, expectedHash, throwOnMismatch: false, logHashes: true));
 
                 if (isValid)
                     return;
@@ -203,9 +203,11 @@ public class BunnyFileFetcher : IRemoteFileFetcher, IBranchLifecycleService, IDi
                             Path.GetDirectoryName(tempDownloadPath) ?? string.Empty,
                             Path.GetRandomFileName() + "_processed_temp");
 
-                        tempFiles.Add(processedTempPath);
-
                         await HandlePossiblyMultiLayeredGzip(tempDownloadPath, processedTempPath, tempFiles);
+
+                        // Registered only once it holds the data: the unpacking's own cleanup
+                        // deletes every registered file but the layer it moves.
+                        tempFiles.Add(processedTempPath);
 
                         if (!await Task.Run(() => HashVerifier.VerifyFileHash(processedTempPath, expectedHash, throwOnMismatch: true, logHashes: false)))
                         {

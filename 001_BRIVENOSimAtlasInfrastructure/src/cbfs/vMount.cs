@@ -273,6 +273,9 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                     TotalNumberOfBytes = 0;
                     TotalNumberOfFreeBytes = 0;
                 }
+                // The driver counts in sectors of the 512 bytes set in SetupCBFS
+                e.TotalSectors = (long)(TotalNumberOfBytes / 512);
+                e.AvailableSectors = (long)(FreeBytesAvailable / 512);
             }
             catch (Exception ex)
             {
@@ -781,24 +784,28 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                         // needs three loop passes.
                         var BytesToRead = (int)(e.BytesToRead > int.MaxValue ? int.MaxValue : e.BytesToRead);
                         // CBFS gives an absolute position for each read, so the shared stream is
-                        // seeked every time and no position is kept between calls.
-                        fs.Seek(e.Position, SeekOrigin.Begin);
-                        const int bufferSize = 1024 * 1024;
-                        var buffer = new byte[Math.Min(bufferSize, BytesToRead)];
-                        int totalBytesRead = 0;
-                        while (BytesToRead > 0)
+                        // seeked every time and no position is kept between calls. Reads of one
+                        // context take turns, so a seek and its read are not split by another.
+                        lock (ctw)
                         {
-                            int readSize = Math.Min(BytesToRead, buffer.Length);
-                            int bytesRead = fs.Read(buffer, 0, readSize);
-                            // A zero read means end of data, and BytesRead then reports the
-                            // shorter length.
-                            if (bytesRead <= 0) break;
-                            Marshal.Copy(buffer, 0, new IntPtr(e.Buffer + totalBytesRead), bytesRead);
-                            BytesToRead -= bytesRead;
-                            totalBytesRead += bytesRead;
+                            fs.Seek(e.Position, SeekOrigin.Begin);
+                            const int bufferSize = 1024 * 1024;
+                            var buffer = new byte[Math.Min(bufferSize, BytesToRead)];
+                            int totalBytesRead = 0;
+                            while (BytesToRead > 0)
+                            {
+                                int readSize = Math.Min(BytesToRead, buffer.Length);
+                                int bytesRead = fs.Read(buffer, 0, readSize);
+                                // A zero read means end of data, and BytesRead then reports the
+                                // shorter length.
+                                if (bytesRead <= 0) break;
+                                Marshal.Copy(buffer, 0, new IntPtr(e.Buffer + totalBytesRead), bytesRead);
+                                BytesToRead -= bytesRead;
+                                totalBytesRead += bytesRead;
+                            }
+                            Array.Clear(buffer);
+                            e.BytesRead = totalBytesRead;
                         }
-                        Array.Clear(buffer);
-                        e.BytesRead = totalBytesRead;
                         return;
                     }
                     else if (ctw.stream is OnDemandDecryptionStreamNI || ctw.stream is OnDemandDecryptionStream)// Using Stream friend method
@@ -808,21 +815,25 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                         {
                             // A position past the data read so far makes Seek throw
                             // ArgumentOutOfRangeException, which is reported below as end of file.
-                            ctw.stream!.Seek(e.Position, SeekOrigin.Begin);
-                            const int bufferSize = 1024 * 1024;
-                            var buffer = new byte[Math.Min(bufferSize, BytesToRead)];
-                            int totalBytesRead = 0;
-                            while (BytesToRead > 0)
+                            // Reads of one context take turns on the shared stream.
+                            lock (ctw)
                             {
-                                int readSize = Math.Min(BytesToRead, buffer.Length);
-                                int bytesRead = ctw.stream!.Read(buffer, 0, readSize);
-                                if (bytesRead <= 0) break;
-                                Marshal.Copy(buffer, 0, new IntPtr(e.Buffer + totalBytesRead), bytesRead);
-                                BytesToRead -= bytesRead;
-                                totalBytesRead += bytesRead;
+                                ctw.stream!.Seek(e.Position, SeekOrigin.Begin);
+                                const int bufferSize = 1024 * 1024;
+                                var buffer = new byte[Math.Min(bufferSize, BytesToRead)];
+                                int totalBytesRead = 0;
+                                while (BytesToRead > 0)
+                                {
+                                    int readSize = Math.Min(BytesToRead, buffer.Length);
+                                    int bytesRead = ctw.stream!.Read(buffer, 0, readSize);
+                                    if (bytesRead <= 0) break;
+                                    Marshal.Copy(buffer, 0, new IntPtr(e.Buffer + totalBytesRead), bytesRead);
+                                    BytesToRead -= bytesRead;
+                                    totalBytesRead += bytesRead;
+                                }
+                                Array.Clear(buffer);
+                                e.BytesRead = totalBytesRead;
                             }
-                            Array.Clear(buffer);
-                            e.BytesRead = totalBytesRead;
                         }
                         catch (ArgumentOutOfRangeException)
                         {
@@ -1037,13 +1048,14 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
         {
             try
             {
-                if (!Directory.Exists(mp))
+                // A drive letter such as "Q:" becomes a new drive, so no folder is made or checked for it.
+                if (mp.Length > 2 && !Directory.Exists(mp))
                     Directory.CreateDirectory(mp);
 
                 var info = new DirectoryInfo(mp);
                 // A folder that is not already a reparse point must be empty before it can be used
                 // as a mount point.
-                if ((info.Attributes & FileAttributes.ReparsePoint) == 0) // If mounting point is not already a reparse point, it must be empty
+                if (mp.Length > 2 && (info.Attributes & FileAttributes.ReparsePoint) == 0) // If mounting point is not already a reparse point, it must be empty
                     if (Directory.GetFileSystemEntries(mp).Length > 0)
                         throw new Exception("Mounting point is not empty");
                 _cbfsConn.AddMountingPoint(mp, 0x00020000, 0);

@@ -591,8 +591,10 @@ public class SimConnectService : ISimulatorDataService, IDisposable
     /// </summary>
     public void Dispose()
     {
-        // Stop the heartbeat timer
-        _heartbeatTimer?.Dispose();
+        // Stop the heartbeat timer, waiting for a tick already running, so it cannot connect after
+        // the teardown below
+        using (var tickDone = new ManualResetEvent(false))
+            if (_heartbeatTimer?.Dispose(tickDone) == true) tickDone.WaitOne();
         _heartbeatTimer = null;
         
         // Dispose SimConnect

@@ -24,7 +24,7 @@ public class CBFSFileTimesEventArgs : CBFSFileEventArgs
 
 public class CBFSMountEventArgs : CBFSEventArgs { }
 public class CBFSUnmountEventArgs : CBFSEventArgs { }
-public class CBFSGetVolumeSizeEventArgs : CBFSEventArgs { }
+public class CBFSGetVolumeSizeEventArgs : CBFSEventArgs { public long TotalSectors { get; set; } public long AvailableSectors { get; set; } }
 public class CBFSGetVolumeLabelEventArgs : CBFSEventArgs { public string Buffer { get; set; } = string.Empty; }
 public class CBFSSetVolumeLabelEventArgs : CBFSEventArgs { }
 public class CBFSGetVolumeIdEventArgs : CBFSEventArgs { public int VolumeId { get; set; } }

@@ -164,7 +164,7 @@ using Application = System.Windows.Application;
                                 // the Core pipe with a 3000 ms timeout, not back over the incoming
                                 // pipe.
                                 var namedPipeClient = _serviceProvider.GetRequiredService<INamedPipeClient>();
-                                var mainModulePath = Process.GetCurrentProcess().MainModule?.FileName;
+                                var mainModulePath = Environment.ProcessPath;
                                 if (mainModulePath != null)
                                 {
                                     namedPipeClient.SendOneTimeMessage(PipeMsgTemplates.LauncherPathTemplate(mainModulePath), 3000);

@@ -150,9 +150,9 @@ public class LauncherOrchestrationService : ILauncherOrchestrationService, IDisp
                 UseShellExecute = true
             };
 
-            // The returned Process is not kept. The process to monitor is found afterwards by name
-            // in WaitForCoreProcessAsync.
-            Process.Start(startInfo);
+            // The returned Process is disposed at once. The process to monitor is found afterwards by
+            // name in WaitForCoreProcessAsync.
+            Process.Start(startInfo)?.Dispose();
             Log.Information("Core application started successfully");
 
             // Wait a moment for the process to fully start and set up proper process monitoring

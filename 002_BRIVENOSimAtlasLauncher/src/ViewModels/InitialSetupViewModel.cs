@@ -285,8 +285,9 @@ public partial class InitialSetupViewModel : ObservableObject
     partial void OnCachePathChanged(string value)
     {
         // Only the proposed default path is checked for space. Once the user browses to a folder
-        // of their own, defaultCachePath stays false and no later path is checked.
-        if (defaultCachePath && !string.IsNullOrEmpty(value))
+        // of their own, defaultCachePath stays false and no later path is checked. A network share
+        // has no drive letter that DriveInfo takes, so its space is not checked either.
+        if (defaultCachePath && !string.IsNullOrEmpty(value) && !value.StartsWith(@"\\"))
         {
             DriveInfo driveInfo = new DriveInfo(Path.GetPathRoot(value));
             if (driveInfo.IsReady)

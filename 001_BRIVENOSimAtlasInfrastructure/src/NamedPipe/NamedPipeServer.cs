@@ -118,7 +118,11 @@ public class NamedPipeServer : INamedPipeServer, IDisposable
                 // during shutdown is never added after Dispose has cleared the list.
                 lock (_lock)
                 {
-                    if (_disposed) break;
+                    if (_disposed)
+                    {
+                        server.Dispose();
+                        break;
+                    }
                     _activeConnections.Add(server);
                 }
 
@@ -201,8 +205,8 @@ public class NamedPipeServer : INamedPipeServer, IDisposable
             while (pipe.IsConnected && !_disposed && !cancellationToken.IsCancellationRequested)
             {
                 // Returns null when the client closes its end, which ends the loop without an
-                // exception.
-                var message = await reader.ReadLineAsync();
+                // exception; cancellation ends the wait as well.
+                var message = await reader.ReadLineAsync(cancellationToken);
                 if (message == null) break;
 
                 // Create a copy of handlers to avoid enumeration issues

@@ -332,8 +332,8 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
             }
             catch (EndOfStreamException ex)
             {
-                _logger.Debug(ex, "TAR stream ended prematurely during extraction - download likely cancelled");
-                throw new OperationCanceledException("TAR extraction cancelled due to stream interruption", ex);
+                _logger.Debug(ex, "TAR stream ended prematurely during extraction - bundle truncated");
+                throw new InvalidDataException("TAR bundle ended prematurely during extraction", ex);
             }
         }
 

@@ -21,7 +21,7 @@ public class BunnyFileFetcher : IRemoteFileFetcher, IBranchLifecycleService, IDi
     /// <summary>
     /// All three maps are keyed by target path.
     /// </summary>
-    private readonly ConcurrentDictionary<string, Task> _activeDownloads = new();
+    private readonly ConcurrentDictionary<string, Lazy<Task>> _activeDownloads = new();
     private readonly ConcurrentDictionary<string, ConcurrentBag<string>> _tempFileRegistry = new();
     private readonly ConcurrentDictionary<string, DownloadTrackingInfo> _downloadTracking = new();
     /// <summary>
@@ -87,20 +87,23 @@ public class BunnyFileFetcher : IRemoteFileFetcher, IBranchLifecycleService, IDi
             }
         }
 
-        // Concurrent calls for the same target path share one download task. Every caller removes
-        // the entries when it finishes, so whichever caller finishes first clears them.
-        var downloadTask = _activeDownloads.GetOrAdd(targetPath, _ =>
-            ProcessDownloadAsync(urlPath, targetPath, options, expectedHash));
+        // Concurrent calls for the same target path share one download task, which the Lazy starts
+        // once. The first caller to finish clears the entries, unless a newer download has
+        // replaced them.
+        var downloadTask = _activeDownloads.GetOrAdd(targetPath, _ => new(() =>
+            ProcessDownloadAsync(urlPath, targetPath, options, expectedHash)));
 
         try
         {
-            await downloadTask;
+            await downloadTask.Value;
         }
         finally
         {
-            _activeDownloads.TryRemove(targetPath, out _);
-            _tempFileRegistry.TryRemove(targetPath, out _);
-            _downloadTracking.TryRemove(targetPath, out _);
+            if (_activeDownloads.TryRemove(KeyValuePair.Create(targetPath, downloadTask)))
+            {
+                _tempFileRegistry.TryRemove(targetPath, out _);
+                _downloadTracking.TryRemove(targetPath, out _);
+            }
         }
     }
 
@@ -487,8 +490,8 @@ public class BunnyFileFetcher : IRemoteFileFetcher, IBranchLifecycleService, IDi
             catch (Exception ex)
             {
                 Log.Error(ex, "Error handling possibly multi-layered gzip stream (attempt {Attempt})", unzipAttempts);
-                // On error, the layer reached so far is returned, possibly partly read.
-                return currentStream;
+                // A layer that cannot be read is an error, not content.
+                throw;
             }
         } while (isGzipped && unzipAttempts < MaxUnzipAttempts);
 
@@ -753,7 +756,7 @@ public class BunnyFileFetcher : IRemoteFileFetcher, IBranchLifecycleService, IDi
                 }
             }
             _downloadTracking.Clear();
-            var activeDownloadTasks = _activeDownloads.Values.ToArray();
+            var activeDownloadTasks = _activeDownloads.Values.Select(download => download.Value).ToArray();
             if (activeDownloadTasks.Length > 0)
             {
                 try

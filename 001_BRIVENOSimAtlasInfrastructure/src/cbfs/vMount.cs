@@ -71,7 +71,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
         public FolderNode RootNode { get; } = new FolderNode("root");
 
         private readonly ConcurrentDictionary<int, GrantedProcessInfo> _grantedProcesses = [];
-        private readonly HashSet<(int pid, string fileName)> _loggedRejections = [];
+        private readonly ConcurrentDictionary<(int pid, string fileName), byte> _loggedRejections = [];
         private bool _handlersSubscribed;
 
         private IFileRepository _repository;
@@ -117,9 +117,9 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
         private void LogRejectedAccess(long handleInfo, string fileName)
         {
             var pid = _cbfsConn.GetHandleCreatorProcessId(handleInfo);
-            // Each (pid, file) pair is logged once. The HashSet is not thread-safe, and it grows
-            // with every distinct rejected pair.
-            if (_loggedRejections.Add((pid, fileName)))
+            // Each (pid, file) pair is logged once, also when driver threads reject at once. The
+            // set grows with every distinct rejected pair.
+            if (_loggedRejections.TryAdd((pid, fileName), 0))
             {
                 var name = "unknown";
                 try { name = Process.GetProcessById(pid)?.ProcessName ?? "unknown"; }

@@ -747,6 +747,10 @@ public class BezzadDownloader : IDownloadManager, IDisposable
           break;
         }
       }
+      finally
+      {
+        downloadService?.Dispose();
+      }
     }
 
     // All retries failed, set appropriate result

@@ -22,7 +22,7 @@ public class DownloadProgressChangedEventArgs(long receivedBytesSize, long total
     public long TotalBytesToReceive { get; } = totalBytesToReceive;
 }
 
-public interface IDownload
+public interface IDownload : IDisposable
 {
     Task<Stream> StartAsync(CancellationToken cancellationToken = default);
     void Stop();
@@ -60,6 +60,8 @@ public class DownloadBuilder
         }
 
         public void Stop() => service.CancelAsync();
+
+        public void Dispose() => service.Dispose();
     }
 }
 

@@ -18,6 +18,7 @@ public class PackageUsageTrackingService : IPackageUsageTrackingService
     private readonly string _usageFile;
     private readonly ILogger<PackageUsageTrackingService>? _logger;
     private PackageUsageCollection _packageUsages;
+    private bool _loadFailed;
     private const double MaxAltitudeAglFeet = 5000.0; // Maximum altitude AGL (feet) for area scenery tracking
 
     private DateTime _lastAreaSceneryCheck = DateTime.MinValue;
@@ -180,8 +181,8 @@ public class PackageUsageTrackingService : IPackageUsageTrackingService
     }
 
     /// <summary>
-    /// Any read or parse failure falls back to an empty collection, and the next save overwrites
-    /// the unreadable file.
+    /// Any read or parse failure falls back to an empty collection. The next save overwrites a file
+    /// that did not parse, but a file that could not be read is kept and not saved over.
     /// </summary>
     private PackageUsageCollection Load()
     {
@@ -214,17 +215,24 @@ public class PackageUsageTrackingService : IPackageUsageTrackingService
         catch (IOException ex)
         {
             _logger?.LogError(ex, "I/O error when reading package usages from {UsageFile}", _usageFile);
+            _loadFailed = true;
             return new PackageUsageCollection();
         }
         catch (Exception ex)
         {
             _logger?.LogError(ex, "Unexpected error when loading package usages from {UsageFile}", _usageFile);
+            _loadFailed = true;
             return new PackageUsageCollection();
         }
     }
 
     private void Save(PackageUsageCollection usages)
     {
+        if (_loadFailed)
+        {
+            return;
+        }
+
         try
         {
             var dir = Path.GetDirectoryName(_usageFile);

@@ -210,13 +210,13 @@ namespace BRIVENO.SimAtlas.Infrastructure.Repositories
                     package.Branches.Clear();
                     // A package with no MSFS2020 entry gets no key in Branches at all, not an
                     // empty list, so readers must use TryGetValue.
-                    if (msfs2020Branches.TryGetValue(package.Id, out var managedPackages))
+                    if (msfs2020Branches.TryGetValue(package.Id, out var sim2020Branches))
                     {
                         package.Branches[SimulatorVersion.MSFS2020] = [];
-                        foreach (var managedPackage in managedPackages)
+                        foreach (var branch in sim2020Branches)
                         {
-                            package.Branches[SimulatorVersion.MSFS2020].Add(managedPackage);
-                            managedPackage.Package = package;
+                            package.Branches[SimulatorVersion.MSFS2020].Add(branch);
+                            branch.Package = package;
                         }
                     }
                     else
@@ -228,13 +228,13 @@ namespace BRIVENO.SimAtlas.Infrastructure.Repositories
                     package.Developer = newDevelopers.FirstOrDefault(d => d.Id == package.DeveloperID);
 
                     // Link MSFS2024 branches
-                    if (msfs2024Branches.TryGetValue(package.Id, out var sim2024Packages))
+                    if (msfs2024Branches.TryGetValue(package.Id, out var sim2024Branches))
                     {
                         package.Branches[SimulatorVersion.MSFS2024] = [];
-                        foreach (var managedPackage in sim2024Packages)
+                        foreach (var branch in sim2024Branches)
                         {
-                            package.Branches[SimulatorVersion.MSFS2024].Add(managedPackage);
-                            managedPackage.Package = package;
+                            package.Branches[SimulatorVersion.MSFS2024].Add(branch);
+                            branch.Package = package;
                         }
                     }
                     else

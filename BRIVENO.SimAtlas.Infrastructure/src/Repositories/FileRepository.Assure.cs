@@ -11,7 +11,7 @@ public partial class FileRepository
     /// </summary>
     public async Task<string> AssureFileAsync(FileNode node, DownloadPriority priority)
     {
-        var packageId = AsssurePackageId(node);
+        var packageId = AssurePackageId(node);
         if (_localCacheService.GetCacheFilePath(node, packageId, out var absolutePath))
         {
             return absolutePath;

@@ -250,9 +250,9 @@ public partial class FileRepository : IFileRepository
     {
         try
         {
-            // Throws through AsssurePackageId when the node has no branch; the catch turns that
+            // Throws through AssurePackageId when the node has no branch; the catch turns that
             // into a false return.
-            var success = _localCacheService.DeleteCacheFile(node, AsssurePackageId(node));
+            var success = _localCacheService.DeleteCacheFile(node, AssurePackageId(node));
             if (success)
             {
                 // File state is reset only after the cache delete succeeds, so a failed delete
@@ -307,7 +307,7 @@ public partial class FileRepository : IFileRepository
         }
     }
 
-    private string AsssurePackageId(FileNode node)
+    private string AssurePackageId(FileNode node)
     {
         var packageId = _fileNodePackageManager.GetBranch(node)?.Package.Id.ToString();
         if (packageId is null)

@@ -141,14 +141,14 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
             // The indexer throws if the selector holds no entry for this simulator version.
             var enabledBranches = _packageSelectorService.EnabledBranches[simVersion.Value];
 
-            var allAirprots = enabledBranches
+            var allAirports = enabledBranches
                 .Where(b => b.Package.Airports.Any())
                 .SelectMany(b => b.Package.Airports.Select(a => new { Airport = a, Package = b.Package }));
 
             // The airport set is rebuilt; the latches were dropped at the disconnect before.
             _trackedAirports.Clear();
 
-            foreach (var airportPackage in allAirprots)
+            foreach (var airportPackage in allAirports)
             {
                 _trackedAirports.TryAdd(airportPackage.Airport, airportPackage.Package);
             }

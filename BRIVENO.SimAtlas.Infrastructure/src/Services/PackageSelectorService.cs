@@ -522,21 +522,21 @@ public class PackageSelectorService : IPackageSelectorService {
             // Rollback passes the exception so listeners receive CannotEnable with SystemError,
             // and the saved entry is removed. If the rollback itself throws, that exception
             // replaces the original one.
-            await DisableBranch(branch, simulatorVersion, ioEx, safeInFile: true);
+            await DisableBranch(branch, simulatorVersion, ioEx, saveInFile: true);
             throw;
         } catch (Exception ex) {
             Serilog.Log.Error("Error enabling release " + branch.ReleaseName);
-            await DisableBranch(branch, simulatorVersion, ex, safeInFile: true);
+            await DisableBranch(branch, simulatorVersion, ex, saveInFile: true);
             throw;
         }
     }
 
     /// <summary>
     /// Unmounts a branch and removes its links. If the branch is not in the enabled set, it returns
-    /// without doing anything, not even touching storage. With safeInFile false the saved entry is
+    /// without doing anything, not even touching storage. With saveInFile false the saved entry is
     /// kept, so the branch comes back on the next load; session loss and queued disables use this.
     /// </summary>
-    public async Task DisableBranch(Branch branch, SimulatorVersion simulatorVersion, Exception? inException, bool safeInFile) {
+    public async Task DisableBranch(Branch branch, SimulatorVersion simulatorVersion, Exception? inException, bool saveInFile) {
         try {
             if (branch.Package == null) {
                 throw new InvalidOperationException("Release does not have an associated package.");
@@ -554,9 +554,9 @@ public class PackageSelectorService : IPackageSelectorService {
                 _ = _branchStatusCache.Remove(key);
 
             var releaseMeta = await DatasetRepository.GetReleaseMeta(branch);
-            if (ReleaseTrees.TryGetValue(simulatorVersion, out var targetTreeNode2)) {
+            if (ReleaseTrees.TryGetValue(simulatorVersion, out var targetTreeNode)) {
                 foreach (var folderNode in releaseMeta.CommunityContent) {
-                    targetTreeNode2.RemoveChild(folderNode);
+                    targetTreeNode.RemoveChild(folderNode);
                     _simulatorEnviromentService.RemoveSymlink(simulatorVersion, folderNode.Name);
                 }
             }
@@ -589,7 +589,7 @@ public class PackageSelectorService : IPackageSelectorService {
                 }
             }
 
-            if (safeInFile) {
+            if (saveInFile) {
                 _enabledPackagesService.DisablePackage(new(branch), simulatorVersion);
             }
 
@@ -613,7 +613,7 @@ public class PackageSelectorService : IPackageSelectorService {
         // Check if simulator is running
         if (!_simulatorMonitorService.RunningSimulators.ContainsKey(simulatorVersion)) {
             // Simulator not running - disable immediately
-            await DisableBranch(branch, simulatorVersion, inException: null, safeInFile: true);
+            await DisableBranch(branch, simulatorVersion, inException: null, saveInFile: true);
             Serilog.Log.Information($"Immediately disabled branch '{branch.Name}' for simulator version '{simulatorVersion}'.");
             return true;
         }
@@ -665,9 +665,9 @@ public class PackageSelectorService : IPackageSelectorService {
 
             foreach (var request in requestsToProcess) {
                 try {
-                    // safeInFile is false because TryDisableBranch already deleted the saved entry
+                    // saveInFile is false because TryDisableBranch already deleted the saved entry
                     // when it queued the request.
-                    await DisableBranch(request.Branch, request.SimulatorVersion, null, safeInFile: false);
+                    await DisableBranch(request.Branch, request.SimulatorVersion, null, saveInFile: false);
 
                     Serilog.Log.Information(
                         $"Processed queued disable request for branch '{request.Branch.Name}' for simulator version '{request.SimulatorVersion}'.");
@@ -875,7 +875,7 @@ public class PackageSelectorService : IPackageSelectorService {
             // loop runs.
             foreach (var versionBranches in _enabledBranches.ToList()) {
                 foreach (var branch in versionBranches.Value.ToList()) {
-                    _ = DisableBranch(branch, versionBranches.Key, null, safeInFile: false);
+                    _ = DisableBranch(branch, versionBranches.Key, null, saveInFile: false);
                 }
             }
         }

@@ -43,18 +43,18 @@ public class SimulatorEnviromentService : ISimulatorEnviromentService, IDisposab
 	/// With no platform, the Store path is tried before Steam; an explicit platform checks only its
 	/// own path.
 	/// </summary>
-	public static string FindUserCfgOpt(SimulatorVersion fsVersion, SimulatorPublishPlatfrom? platfrom = null)
+	public static string FindUserCfgOpt(SimulatorVersion fsVersion, SimulatorPublishPlatfrom? platform = null)
 	{
 		if (fsVersion == SimulatorVersion.MSFS2020)
 		{
-			if (platfrom == SimulatorPublishPlatfrom.MicrosoftStore)
+			if (platform == SimulatorPublishPlatfrom.MicrosoftStore)
 			{
 				if (File.Exists(UserCfgPathStore2020))
 				{
 					return UserCfgPathStore2020;
 				}
 			}
-			else if (platfrom == SimulatorPublishPlatfrom.Steam)
+			else if (platform == SimulatorPublishPlatfrom.Steam)
 			{
 				if (File.Exists(UserCfgPathSteam2020))
 				{
@@ -75,14 +75,14 @@ public class SimulatorEnviromentService : ISimulatorEnviromentService, IDisposab
 		}
 		else if (fsVersion == SimulatorVersion.MSFS2024)
 		{
-			if (platfrom == SimulatorPublishPlatfrom.MicrosoftStore)
+			if (platform == SimulatorPublishPlatfrom.MicrosoftStore)
 			{
 				if (File.Exists(UserCfgPathStore2024))
 				{
 					return UserCfgPathStore2024;
 				}
 			}
-			else if (platfrom == SimulatorPublishPlatfrom.Steam)
+			else if (platform == SimulatorPublishPlatfrom.Steam)
 			{
 				if (File.Exists(UserCfgPathSteam2024))
 				{
@@ -165,9 +165,9 @@ public class SimulatorEnviromentService : ISimulatorEnviromentService, IDisposab
 		}
 	}
 
-	public string GetUserCfgDirectory(SimulatorVersion version, SimulatorPublishPlatfrom? platfrom = null)
+	public string GetUserCfgDirectory(SimulatorVersion version, SimulatorPublishPlatfrom? platform = null)
 	{
-		string userCfgPath = FindUserCfgOpt(version, platfrom);
+		string userCfgPath = FindUserCfgOpt(version, platform);
 		string? userCfgDir = Path.GetDirectoryName(userCfgPath);
 
 		if (userCfgDir == null)
@@ -197,7 +197,7 @@ public class SimulatorEnviromentService : ISimulatorEnviromentService, IDisposab
 		}
 	}
 
-	public string GetCommunityFolderPath(SimulatorVersion version, SimulatorPublishPlatfrom? platfrom = null)
+	public string GetCommunityFolderPath(SimulatorVersion version, SimulatorPublishPlatfrom? platform = null)
 	{
 		// A custom folder from user settings wins and the platform argument is then ignored; that
 		// path is not checked to exist.
@@ -210,7 +210,7 @@ public class SimulatorEnviromentService : ISimulatorEnviromentService, IDisposab
 			return customPath2;
 		}
 
-		var lines = File.ReadAllLines(FindUserCfgOpt(version, platfrom));
+		var lines = File.ReadAllLines(FindUserCfgOpt(version, platform));
 		string? installedPackagesPath = null;
 		foreach (var line in lines)
 		{

@@ -50,7 +50,7 @@ public static class CbfsHelpers
     /// </summary>
     private static long GetFileId(string Path)
     {
-        long flenfoo = 0;
+        long fileIndex = 0;
 
         SafeFileHandle hFile;
         DllMethods.BY_HANDLE_FILE_INFORMATION lpFileInformation;
@@ -68,15 +68,15 @@ public static class CbfsHelpers
             if(DllMethods.GetFileInformationByHandle(hFile, out lpFileInformation))
             {
                 // Example: a high part of 0x1 and a low part of 0x2 give 0x0000000100000002.
-                flenfoo = lpFileInformation.nFileIndexHigh;
-                flenfoo = flenfoo << 32;
-                flenfoo |= lpFileInformation.nFileIndexLow;
+                fileIndex = lpFileInformation.nFileIndexHigh;
+                fileIndex = fileIndex << 32;
+                fileIndex |= lpFileInformation.nFileIndexLow;
             }
             // The handle is closed whether or not the query succeeded.
             hFile.Close();
         }
 
-        return flenfoo;
+        return fileIndex;
     }
 
 

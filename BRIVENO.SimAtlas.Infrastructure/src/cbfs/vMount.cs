@@ -618,7 +618,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                 }
 
                 DirectoryEnumerationContext dectx;
-                FileSystemNodeBase? fifo;
+                FileSystemNodeBase? fileInfo;
 
                 if (e.EnumerationContext.Equals(nint.Zero))
                 {
@@ -660,9 +660,9 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                 e.FileFound = false;
                 // This assigns and tests at once. The loop skips "." and ".." and stops at the
                 // first real entry, or when the context is exhausted.
-                while (e.FileFound = dectx.GetNextFileInfo(out fifo))
+                while (e.FileFound = dectx.GetNextFileInfo(out fileInfo))
                 {
-                    if (fifo == null)
+                    if (fileInfo == null)
                     {
                         // A null entry reported as found ends the enumeration with code 3, after
                         // the context is freed.
@@ -676,35 +676,35 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                         return;
                     }
 
-                    if (fifo!.Name == "." || fifo!.Name == "..") continue;
+                    if (fileInfo!.Name == "." || fileInfo!.Name == "..") continue;
                     else break;
                 }
 
                 if (e.FileFound)
                 {
-                    if (fifo == null)
-                        throw new ArgumentNullException("fifo");
+                    if (fileInfo == null)
+                        throw new ArgumentNullException("fileInfo");
 
-                    e.FileName = fifo.Name;
+                    e.FileName = fileInfo.Name;
                     e.CreationTime = DefaultDateTime;
                     e.LastAccessTime = DefaultDateTime;
                     e.LastWriteTime = DefaultDateTime;
 
-                    if (fifo is FolderNode)
+                    if (fileInfo is FolderNode)
                     {
                         e.Size = 0;
                         e.Attributes = 16;
                     }
-                    else if (fifo is FileNode)
+                    else if (fileInfo is FileNode)
                     {
                         e.Attributes = 32 | 1;
-                        e.Size = fifo.GetTotalFileSize();
+                        e.Size = fileInfo.GetTotalFileSize();
                     }
                     else
                     {
-                        throw new NotSupportedException("Unsupported node type: " + fifo.GetType().Name);
+                        throw new NotSupportedException("Unsupported node type: " + fileInfo.GetType().Name);
                     }
-                    e.FileId = fifo.GetHashCode();
+                    e.FileId = fileInfo.GetHashCode();
                 }
                 else
                 {

@@ -14,11 +14,11 @@ public static class SimConnectGlobals
 
     public static DEFINE_ID NextDefineID()
     {
-        return (DEFINE_ID)Interlocked.Increment(ref m_iCurrentRequest);
+        return (DEFINE_ID)Interlocked.Increment(ref m_iCurrentSimvar);
     }
 
     public static REQUEST_ID NextRequestID()
     {
-        return (REQUEST_ID)Interlocked.Increment(ref m_iCurrentSimvar);
+        return (REQUEST_ID)Interlocked.Increment(ref m_iCurrentRequest);
     }
 }

@@ -112,30 +112,30 @@ public class SimConnectService : ISimulatorDataService, IDisposable
 
             // dwData[0] holds the struct registered for Def1; a layout mismatch surfaces as the
             // InvalidCastException caught below.
-            var struct1 = (DataStruct.BaseDataStruct)data.dwData[0];
+            var simData = (DataStruct.BaseDataStruct)data.dwData[0];
 
             // Validate data before updating
-            if (double.IsNaN(struct1.altitude_ft) || double.IsInfinity(struct1.altitude_ft))
+            if (double.IsNaN(simData.altitude_ft) || double.IsInfinity(simData.altitude_ft))
             {
-                _logger.LogWarning("Invalid altitude data received: {Altitude}", struct1.altitude_ft);
+                _logger.LogWarning("Invalid altitude data received: {Altitude}", simData.altitude_ft);
                 return;
             }
 
-            if (double.IsNaN(struct1.height_ft) || double.IsInfinity(struct1.height_ft))
+            if (double.IsNaN(simData.height_ft) || double.IsInfinity(simData.height_ft))
             {
-                _logger.LogWarning("Invalid height data received: {Height}", struct1.height_ft);
+                _logger.LogWarning("Invalid height data received: {Height}", simData.height_ft);
                 return;
             }
 
             // Rounds to one decimal place, e.g. 1234.56 becomes 1234.6, which limits the precision
             // passed on to subscribers.
-            struct1.altitude_ft = Math.Round(struct1.altitude_ft, 1);
-            struct1.height_ft = Math.Round(struct1.height_ft, 1);
+            simData.altitude_ft = Math.Round(simData.altitude_ft, 1);
+            simData.height_ft = Math.Round(simData.height_ft, 1);
 
-            FlightData.Longitude = struct1.longitude;
-            FlightData.Latitude = struct1.latitude;
-            FlightData.Altitude_ft = struct1.altitude_ft;
-            FlightData.Height_ft = struct1.height_ft;
+            FlightData.Longitude = simData.longitude;
+            FlightData.Latitude = simData.latitude;
+            FlightData.Altitude_ft = simData.altitude_ft;
+            FlightData.Height_ft = simData.height_ft;
 
             // Position and altitude are already written at this point; only the validity flag and
             // the Updated event are skipped.
@@ -145,9 +145,9 @@ public class SimConnectService : ISimulatorDataService, IDisposable
                 return;
             }
 
-            bool is3D = CameraIn3D(ConnectedSimulator.Value, (int)struct1.cameraState);
+            bool is3D = CameraIn3D(ConnectedSimulator.Value, (int)simData.cameraState);
             // A flight counts as valid only while the camera is in a 3D view and slew is off.
-            ValidFlight = is3D && struct1.slewActive == 0;
+            ValidFlight = is3D && simData.slewActive == 0;
 
             // Safely invoke the Updated event with try-catch
             try

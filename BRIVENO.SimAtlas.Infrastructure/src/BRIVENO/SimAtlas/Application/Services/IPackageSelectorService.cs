@@ -19,7 +19,7 @@ public interface IPackageSelectorService
 
     Task<BranchStatusResult> GetBranchStatus(Branch branch, SimulatorVersion simulatorVersion);
     Task EnableBranch(Branch branch, SimulatorVersion simulatorVersion);
-    Task DisableBranch(Branch branch, SimulatorVersion simulatorVersion, Exception? inException, bool safeInFile);
+    Task DisableBranch(Branch branch, SimulatorVersion simulatorVersion, Exception? inException, bool saveInFile);
     Task<bool> TryDisableBranch(Branch branch, SimulatorVersion simulatorVersion);
     Task<IReadOnlyCollection<FileDownloadDetails>> GetDownloadDetails(Branch branch);
     Task<IReadOnlyCollection<FileDownloadDetails>> DownloadAllReleaseData(Branch branch);

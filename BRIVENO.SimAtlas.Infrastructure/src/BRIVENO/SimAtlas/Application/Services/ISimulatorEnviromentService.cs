@@ -9,8 +9,8 @@ public interface ISimulatorEnviromentService
     void RemoveSymlink(SimulatorVersion version, string communityFolderName);
     void ClearAllSymlinks(SimulatorVersion version);
     string CanAddSymlink(SimulatorVersion version, string communityFolderName, string targetPath);
-    string GetUserCfgDirectory(SimulatorVersion version, SimulatorPublishPlatfrom? platfrom = null);
+    string GetUserCfgDirectory(SimulatorVersion version, SimulatorPublishPlatfrom? platform = null);
     bool TryGetCommunityFolderPath(SimulatorVersion version, out string? communityFolderPath, SimulatorPublishPlatfrom? platform = null);
-    string GetCommunityFolderPath(SimulatorVersion version, SimulatorPublishPlatfrom? platfrom = null);
+    string GetCommunityFolderPath(SimulatorVersion version, SimulatorPublishPlatfrom? platform = null);
     void DisablePackagesInContentXml(List<string> disablePackages, SimulatorVersion version);
 }

@@ -433,15 +433,15 @@ namespace BRIVENO.SimAtlas.Application.Services
 
                 HashSet<string> requiredModules = MSFSModules.GetModulesForVersion(simulatorVersion);
 
-                HashSet<string> modulesToFind = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                HashSet<string> loadedModules = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (ProcessModule module in process.Modules)
                 {
                     // Only file names are kept, compared case-insensitively, so the install folder
                     // of the simulator does not affect the match.
-                    modulesToFind.Add(Path.GetFileName(module.FileName) ?? string.Empty);
+                    loadedModules.Add(Path.GetFileName(module.FileName) ?? string.Empty);
                 }
 
-                List<string> missingModules = requiredModules.Except(modulesToFind, StringComparer.OrdinalIgnoreCase).ToList();
+                List<string> missingModules = requiredModules.Except(loadedModules, StringComparer.OrdinalIgnoreCase).ToList();
 
                 // Worked example: 10 required modules with 3 missing gives (10 - 3) / 10 * 100 =
                 // 70, which passes the 30 threshold. An empty required set gives 0/0, which is

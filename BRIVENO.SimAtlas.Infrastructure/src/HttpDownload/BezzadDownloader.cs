@@ -663,13 +663,9 @@ public class BezzadDownloader : IDownloadManager, IDisposable
             }
           });
 
-          var currentWorkItem = workItem; // Capture the current work item
           // The linked token stops the download either on the item's timeout or on any of the
-          // outer cancellation sources.
-          var stream = await downloadService.StartAsync(linkedCts.Token);
-
-          // Store the result stream directly in the work item
-          currentWorkItem.ResultStream = stream;
+          // outer cancellation sources. The result stream is stored directly in the work item.
+          workItem.ResultStream = await downloadService.StartAsync(linkedCts.Token);
         }
         else
         {
@@ -699,12 +695,8 @@ public class BezzadDownloader : IDownloadManager, IDisposable
             }
           });
 
-          // Capture the current work item and download the file to memory
-          var currentWorkItem = workItem; // Capture the current work item
-          var stream = await downloadService.StartAsync(cancellationToken);
-
-          // Store the result stream directly in the work item
-          currentWorkItem.ResultStream = stream;
+          // Download the file to memory and store the result stream directly in the work item
+          workItem.ResultStream = await downloadService.StartAsync(cancellationToken);
         }
 
         // Success - set the TaskCompletionSource result

@@ -179,14 +179,11 @@ public class AesKeyService : IAesKeyService
             {
                 // The copy is taken inside the callback, so the returned array belongs to the
                 // caller and does not depend on the buffer the callback receives.
-                var result = _rsaKeyService.DecryptWithCallback<byte[]>(_rsaKeyName, rsaEncryptedKeyBytes, (bytes) => {
+                return _rsaKeyService.DecryptWithCallback<byte[]>(_rsaKeyName, rsaEncryptedKeyBytes, (bytes) => {
                     byte[] result = new byte[bytes.Length];
                     bytes.CopyTo(result, 0);
                     return result;
                 });
-
-
-                return result;
             }
             finally
             {

@@ -64,13 +64,12 @@ public class LocalCacheService : ILocalCacheService
         }
 
         // Build expected cache path: {cacheDirectory}/{subfolder}/{md5hash}
-        var expectedPath = Path.Combine(_cacheDirectory, subfolder, node.MD5);
         // The path is assigned even when the file is missing, so callers can use it as a download
         // target after a false result.
-        absolutePath = expectedPath;
+        absolutePath = Path.Combine(_cacheDirectory, subfolder, node.MD5);
 
         // Check if file exists at expected location using file system cache
-        return _fileSystemCache.FileExists(expectedPath);
+        return _fileSystemCache.FileExists(absolutePath);
     }
 
     /// <summary>

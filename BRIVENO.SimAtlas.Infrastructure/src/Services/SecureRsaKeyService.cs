@@ -211,8 +211,6 @@ namespace BRIVENO.SimAtlas.Infrastructure.Services
                         CryptographicOperations.ZeroMemory(part);
                 }
                 
-                var keySize = decryptRsa.KeySize;
-                
                 var paddingSchemes = new[] 
                 {
                     RSAEncryptionPadding.OaepSHA256,

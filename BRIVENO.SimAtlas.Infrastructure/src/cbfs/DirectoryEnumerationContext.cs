@@ -23,8 +23,6 @@ public class DirectoryEnumerationContext
     /// <param name="DirName">The path of the container directory.</param>
     public DirectoryEnumerationContext(FolderNode mainNode, string DirName)
     {
-        var directoryInfo = new DirectoryInfo(DirName);
-
         this.node = mainNode;
         this.mIndex = 0;
     }

@@ -301,8 +301,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
         {
             if (!DllMethods.SetFileSecurity(Configuration!.RootPath + e.FileName, (uint)e.SecurityInformation, e.SecurityDescriptor))
             {
-                var Code = Marshal.GetLastWin32Error();
-                e.ResultCode = Code;
+                e.ResultCode = Marshal.GetLastWin32Error();
             }
         }
 
@@ -329,14 +328,12 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                     // from the repository root.
                     if (!DllMethods.GetFileSecurity("C:" + e.FileName, RequestedOperation, e.SecurityDescriptor, (uint)e.BufferLength, ref LengthNeeded))
                     {
-                        var Code = Marshal.GetLastWin32Error();
-                        e.ResultCode = Code;
+                        e.ResultCode = Marshal.GetLastWin32Error();
                     }
                 }
                 else if (!DllMethods.GetFileSecurity(Configuration!.RootPath + e.FileName, RequestedOperation, e.SecurityDescriptor, (uint)e.BufferLength, ref LengthNeeded))
                 {
-                    var Code = Marshal.GetLastWin32Error();
-                    e.ResultCode = Code;
+                    e.ResultCode = Marshal.GetLastWin32Error();
                 }
                 // LengthNeeded is reported even on failure, so a caller can retry with a large
                 // enough buffer.
@@ -1073,7 +1070,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
         {
             // The match needs a leading backslash, so only a file named exactly manifest.json
             // qualifies, not names like "xmanifest.json".
-            return fileName.EndsWith($"\\{"manifest.json"}", StringComparison.OrdinalIgnoreCase);
+            return fileName.EndsWith("\\manifest.json", StringComparison.OrdinalIgnoreCase);
         }
         // Checks if the Permission Right "file_write_attributes" is the only permission the process has requested
         private static bool isWriteRightForAttrRequested(CBFileAccess access)

@@ -52,7 +52,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.NamedPipe
         /// <param name="message">The message to send.</param>
         /// <param name="timeoutMs">Connection timeout in ms (defaults to 3 sec).</param>
         /// <returns>True if send succeeded; false if timed out or error.</returns>
-        public bool SendOneTimeMessage(string message, int timeoutMs = 3000)
+        public bool SendOneTimeMessage(string message, int timeoutMs = DefaultTimeoutMilliseconds)
         {
             if (_disposed) return false;
 

@@ -88,18 +88,18 @@ public static class CbfsHelpers
     public static int ExceptionToErrorCode(Exception ex)
     {
         // Arms are tried in order, so specific types win over the Win32 arms. An IOException
-        // without a Win32 inner exception falls through to 0x54F. OperationCanceledException also
-        // matches its subclasses.
+        // without a Win32 inner exception falls through to ERROR_INTERNAL_ERROR.
+        // OperationCanceledException also matches its subclasses.
         return ex switch
         {
-            FileNotFoundException => 0x2, //The system cannot find the file specified.
-            DirectoryNotFoundException => 0x3, //The system cannot find the path specified.
-            DriveNotFoundException => 0xF, //The system cannot find the drive specified.
-            OperationCanceledException => 0x3E3, //Operation is aborted because a thread exit or an application request.
-            UnauthorizedAccessException => 0x5, //Access is denied.
+            FileNotFoundException => (int)SystemErrorCode.ERROR_FILE_NOT_FOUND, //The system cannot find the file specified.
+            DirectoryNotFoundException => (int)SystemErrorCode.ERROR_PATH_NOT_FOUND, //The system cannot find the path specified.
+            DriveNotFoundException => (int)SystemErrorCode.ERROR_INVALID_DRIVE, //The system cannot find the drive specified.
+            OperationCanceledException => (int)SystemErrorCode.ERROR_OPERATION_ABORTED, //Operation is aborted because a thread exit or an application request.
+            UnauthorizedAccessException => (int)SystemErrorCode.ERROR_ACCESS_DENIED, //Access is denied.
             Win32Exception w32Ex => w32Ex.NativeErrorCode,
             IOException { InnerException: Win32Exception w32Ex1 } => w32Ex1.NativeErrorCode,
-            _ => 0x54F //An unexpected error has occurred.
+            _ => (int)SystemErrorCode.ERROR_INTERNAL_ERROR //An unexpected error has occurred.
         };
     }
 
@@ -197,7 +197,7 @@ public static class CbfsHelpers
         {
             // This code gets its own administrator-rights message, but the code is returned the
             // same way as any other failure.
-            if(e.Code == 1314)
+            if(e.Code == (int)SystemErrorCode.ERROR_PRIVILEGE_NOT_HELD)
             {
                 Log.Fatal("Error: Installation requires administrator rights. Run the app as administrator");
             }
@@ -260,7 +260,7 @@ public static class CbfsHelpers
         }
         catch(CBFSConnectException e)
         {
-            if(e.Code == 1314)
+            if(e.Code == (int)SystemErrorCode.ERROR_PRIVILEGE_NOT_HELD)
             {
                 Log.Error("Error: CBFS uninstall requires administrator rights");
             }

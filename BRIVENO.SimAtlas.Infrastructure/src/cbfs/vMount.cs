@@ -225,7 +225,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
             CbfsHelpers.CheckDriverVersion();
             _cbfsConn.Initialize(CBConstants.Guid);
             _cbfsConn.StorageCharacteristics = 0;
-            _cbfsConn.Config("SectorSize=" + 512.ToString());
+            _cbfsConn.Config("SectorSize=" + CbFlags.SECTOR_SIZE.ToString());
             _cbfsConn.FireAllOpenCloseEvents = true;
             _cbfsConn.ProcessRestrictionsEnabled = false;
             _cbfsConn.UseAlternateDataStreams = false;
@@ -274,8 +274,8 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                     TotalNumberOfFreeBytes = 0;
                 }
                 // The driver counts in sectors of the 512 bytes set in SetupCBFS
-                e.TotalSectors = (long)(TotalNumberOfBytes / 512);
-                e.AvailableSectors = (long)(FreeBytesAvailable / 512);
+                e.TotalSectors = (long)(TotalNumberOfBytes / CbFlags.SECTOR_SIZE);
+                e.AvailableSectors = (long)(FreeBytesAvailable / CbFlags.SECTOR_SIZE);
             }
             catch (Exception ex)
             {
@@ -365,7 +365,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                     if (!IsManifestFile(e.FileName) && !ValidateProcessAccess(e.HandleInfo))
                     {
                         LogRejectedAccess(e.HandleInfo, e.FileName);
-                        e.ResultCode = 5;
+                        e.ResultCode = (int)SystemErrorCode.ERROR_ACCESS_DENIED;
                         return;
                     }
                     // Open Handles to Files which are already opened extend the lifetime of the handle
@@ -386,7 +386,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                 #region check if the file exists
                 if (node == null)
                 {
-                    e.ResultCode = 2;
+                    e.ResultCode = (int)SystemErrorCode.ERROR_FILE_NOT_FOUND;
                     return;
                 }
 
@@ -406,7 +406,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                     else
                     {
                         LogRejectedAccess(e.HandleInfo, e.FileName);
-                        e.ResultCode = 5;
+                        e.ResultCode = (int)SystemErrorCode.ERROR_ACCESS_DENIED;
                         return;
                     }
                 }
@@ -415,7 +415,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                 else if (!IsManifestFile(e.FileName) && !ValidateProcessAccess(e.HandleInfo))
                 {
                     LogRejectedAccess(e.HandleInfo, e.FileName);
-                    e.ResultCode = 5;
+                    e.ResultCode = (int)SystemErrorCode.ERROR_ACCESS_DENIED;
                     return;
                 }
                 else
@@ -453,7 +453,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                             // Keep this delay and its place inside the gate; the original comment
                             // states that opens hang without it.
                             Thread.Sleep(8); // Small delay to ensure file handle is ready <- Critical. without that Windows will hang on open
-                            if (_cbfsConn.RouteToFile(e.FileInfo, RequestedFile, 1))
+                            if (_cbfsConn.RouteToFile(e.FileInfo, RequestedFile, (int)CbfsRouteFlags.FileReadOnly))
                             {
                                 ctw.RouteToFile = true;
                                 ctw.IncrementCounter();
@@ -560,7 +560,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                 if (node == null)
                 {
                     e.FileExists = false;
-                    e.ResultCode = 3;
+                    e.ResultCode = (int)SystemErrorCode.ERROR_PATH_NOT_FOUND;
                     return;
                 }
                 else
@@ -635,13 +635,13 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                         var node = RootNode.FindNode(e.DirectoryName);
                         if (node == null)
                         {
-                            e.ResultCode = 3;
+                            e.ResultCode = (int)SystemErrorCode.ERROR_PATH_NOT_FOUND;
                             return;
                         }
 
                         if (node is not FolderNode)
                         {
-                            e.ResultCode = 1;
+                            e.ResultCode = (int)SystemErrorCode.ERROR_INVALID_FUNCTION;
                             return;
                         }
 
@@ -663,7 +663,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                     {
                         // A null entry reported as found ends the enumeration with code 3, after
                         // the context is freed.
-                        e.ResultCode = 3;
+                        e.ResultCode = (int)SystemErrorCode.ERROR_PATH_NOT_FOUND;
                         if (e.EnumerationContext != nint.Zero)
                         {
                             var eh = GCHandle.FromIntPtr(e.EnumerationContext);
@@ -786,8 +786,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                         lock (ctw)
                         {
                             fs.Seek(e.Position, SeekOrigin.Begin);
-                            const int bufferSize = 1024 * 1024;
-                            var buffer = new byte[Math.Min(bufferSize, BytesToRead)];
+                            var buffer = new byte[Math.Min(CbFlags.BUFFER_SIZE, BytesToRead)];
                             int totalBytesRead = 0;
                             while (BytesToRead > 0)
                             {
@@ -816,8 +815,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                             lock (ctw)
                             {
                                 ctw.stream!.Seek(e.Position, SeekOrigin.Begin);
-                                const int bufferSize = 1024 * 1024;
-                                var buffer = new byte[Math.Min(bufferSize, BytesToRead)];
+                                var buffer = new byte[Math.Min(CbFlags.BUFFER_SIZE, BytesToRead)];
                                 int totalBytesRead = 0;
                                 while (BytesToRead > 0)
                                 {
@@ -841,7 +839,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                                 e.Position,
                                 ctw.stream.Length);
                             e.BytesRead = 0;
-                            e.ResultCode = 38; //EOF
+                            e.ResultCode = (int)SystemErrorCode.ERROR_HANDLE_EOF;
                         }
                         return;
                     }
@@ -867,7 +865,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
 
         private void CBWriteFile(object sender, CBFSWriteFileEventArgs e)
         {
-            e.ResultCode = 5; // ERROR_ACCESS_DENIED
+            e.ResultCode = (int)SystemErrorCode.ERROR_ACCESS_DENIED;
         }
 
         private void CBIsDirectoryEmpty(object sender, CBFSIsDirectoryEmptyEventArgs e)
@@ -889,7 +887,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
                     FileShare.Read | FileShare.Write | FileShare.Delete,
                     IntPtr.Zero,
                     FileMode.Open,
-                    0x02000000, // FILE_FLAG_BACKUP_SEMANTICS, necessary to receive a Handle to a Folder
+                    CbFlags.FILE_FLAG_BACKUP_SEMANTICS, // necessary to receive a Handle to a Folder
                     IntPtr.Zero);
 
                 // FILE_FLAG_BACKUP_SEMANTICS lets the root folder be opened as the relative root
@@ -921,7 +919,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
 
                 var NTStatusIoStatusBlock = new DllMethods.IO_STATUS_BLOCK();
                 var NTStatus = DllMethods.NtOpenFile(out FileHandle,
-                    0x00120089, // FILE_GENERIC_READ
+                    CbFlags.GENERIC_READ,
                     ref Attributes,
                     ref NTStatusIoStatusBlock,
                     FileShare.ReadWrite,
@@ -990,7 +988,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
 
         private static void CBFsctl(object sender, CBFSFsctlEventArgs e)
         {
-            e.ResultCode = 0x1; // ERROR_INVALID_FUNCTION - Filesystem control operations not supported
+            e.ResultCode = (int)SystemErrorCode.ERROR_INVALID_FUNCTION; // Filesystem control operations not supported
         }
 
         private static void CBSetReparsePoint(object sender, CBFSSetReparsePointEventArgs e)
@@ -1017,11 +1015,11 @@ namespace BRIVENO.SimAtlas.Infrastructure.cbfs
             long fileIndex = 0;
 
             SafeFileHandle handle = DllMethods.CreateFile(Path,
-                0x00020000,
+                CbFlags.READ_CONTROL,
                 FileShare.None,
                 nint.Zero,
                 FileMode.Open,
-                0x02200000,
+                CbFlags.FILE_FLAG_BACKUP_SEMANTICS | CbFlags.FILE_FLAG_OPEN_REPARSE_POINT,
                 nint.Zero);
 
             if (!handle.IsInvalid)

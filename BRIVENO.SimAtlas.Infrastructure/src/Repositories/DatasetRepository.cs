@@ -358,7 +358,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.Repositories
             if (_releaseMetas.TryGetValue(branch, out var release))
                 return release;
 
-            // S-03: Store release metas in userdata directory (writable), not installation folder
+            // Store release metas in userdata directory (writable), not installation folder
             var localPath = Path.Combine(_appEnvironmentService.ConfigCachePath, "ReleaseMetas", $"{branch.ReleaseName}.RMETA.ENC");
             var directory = Path.GetDirectoryName(localPath) ?? throw new InvalidOperationException("Invalid local path directory");
             Directory.CreateDirectory(directory);
@@ -410,7 +410,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.Repositories
                         releaseText = await reader.ReadToEndAsync();
                     }
 
-                    // S-03: Save encrypted release tree file in userdata directory
+                    // Save encrypted release tree file in userdata directory
                     EncryptedStringDataStore.SaveData(localPath, releaseText);
 
                     // Parse the fresh release tree
@@ -439,7 +439,7 @@ namespace BRIVENO.SimAtlas.Infrastructure.Repositories
         }
 
         /// <summary>
-        /// S-03: Read release meta from encrypted string data
+        /// Read release meta from encrypted string data
         /// </summary>
         private static ReleaseMeta ReadReleaseMeta(string releaseMetaString)
         {

@@ -321,8 +321,8 @@ using Application = System.Windows.Application;
                 currentStep = "Creating LauncherViewModel";
                 // LauncherViewModel and LauncherWindow are both singletons, so this is the same
                 // view-model instance that ReInitialize resolves.
-                var _launcherViewModel = _serviceProvider.GetRequiredService<LauncherViewModel>();
-                if (_launcherViewModel == null)
+                var launcherViewModel = _serviceProvider.GetRequiredService<LauncherViewModel>();
+                if (launcherViewModel == null)
                 {
                     throw new InvalidOperationException("LauncherViewModel is null after DI resolution");
                 }
@@ -340,7 +340,7 @@ using Application = System.Windows.Application;
                 currentStep = "Setting up window visibility events";
                 // Activate brings an already visible window to the front; Show is only used when
                 // the window is hidden.
-                _launcherViewModel.ShowWindow += () =>
+                launcherViewModel.ShowWindow += () =>
                 {
                     if (_launcherWindow.IsVisible)
                     {
@@ -352,7 +352,7 @@ using Application = System.Windows.Application;
                     }
                 };
 
-                _launcherViewModel.HideWindow += () =>
+                launcherViewModel.HideWindow += () =>
                 {
                     if (_launcherWindow.IsVisible)
                     {
@@ -435,20 +435,20 @@ using Application = System.Windows.Application;
                 throw new Exception("Could not reinitialize application - services are not available");
             }
             
-            var _launcherViewModel = _serviceProvider.GetRequiredService<LauncherViewModel>();
+            var launcherViewModel = _serviceProvider.GetRequiredService<LauncherViewModel>();
 
             // Clear existing event handlers to prevent duplicate subscriptions
-            if (_launcherViewModel.LaunchCoreApplication != null)
+            if (launcherViewModel.LaunchCoreApplication != null)
             {
-                foreach (Delegate d in _launcherViewModel.LaunchCoreApplication.GetInvocationList())
+                foreach (Delegate d in launcherViewModel.LaunchCoreApplication.GetInvocationList())
                 {
                     // Each handler is cast to Action, so LaunchCoreApplication must stay a
                     // delegate of that type.
-                    _launcherViewModel.LaunchCoreApplication -= (Action)d;
+                    launcherViewModel.LaunchCoreApplication -= (Action)d;
                 }
             }
 
-            _launcherViewModel.LaunchCoreApplication += async () =>
+            launcherViewModel.LaunchCoreApplication += async () =>
             {
                 // Captures the _autostart field rather than its value, so a later
                 // OtherInstanceStarted message that clears it affects launches made after that
@@ -462,7 +462,7 @@ using Application = System.Windows.Application;
                 // OnExplicitShutdown keeps the app running while the launcher window is hidden;
                 // the process only ends through an explicit Shutdown call.
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
-                _launcherViewModel.StartSetup();
+                launcherViewModel.StartSetup();
             });
         }
 

@@ -73,14 +73,11 @@ namespace BRIVENO.SimAtlas.Launcher
         /// </summary>
         private static void KillSimAtlasProcesses()
         {
-            var launcherPath = AppConstants.LauncherExecutableName;
-            var coreAppPath = AppConstants.CoreAppExecutableName;
-
             // Get current process to avoid killing ourselves
             var currentProcessId = Process.GetCurrentProcess().Id;
 
             // Kill Launcher processes
-            var launcherProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(launcherPath));
+            var launcherProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(AppConstants.LauncherExecutableName));
             foreach (var process in launcherProcesses)
             {
                 try
@@ -103,7 +100,7 @@ namespace BRIVENO.SimAtlas.Launcher
             }
 
             // Kill Core App processes
-            var coreProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(coreAppPath));
+            var coreProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(AppConstants.CoreAppExecutableName));
             foreach (var process in coreProcesses)
             {
                 try

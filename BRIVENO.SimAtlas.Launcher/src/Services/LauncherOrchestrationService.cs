@@ -350,8 +350,6 @@ public class LauncherOrchestrationService : ILauncherOrchestrationService, IDisp
     {
         try
         {
-            var currentSettings = _userSettingsService.Current;
-
             // Check if we recently performed an update check (in the last 30 minutes)
             var timeSinceLastCheck = DateTime.UtcNow - _lastUpdateCheck;
             if (timeSinceLastCheck < TimeSpan.FromMinutes(30))

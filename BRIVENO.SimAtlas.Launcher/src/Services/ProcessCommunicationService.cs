@@ -195,9 +195,7 @@ public class ProcessCommunicationService : IProcessCommunicationService, IDispos
             // Check if the WpfDesktop mutex exists by trying to create it
             // If it already exists, WpfDesktop is running
             using var mutex = new Mutex(false, AppConstants.CoreAppMutex, out var createdNew);
-            var isRunning = !createdNew;
-            
-            return isRunning;
+            return !createdNew;
         }
         catch (Exception ex)
         {

@@ -95,7 +95,6 @@ public partial class InitialSetupViewModel : ObservableObject
     {
 
         _userSettingsService.Load();
-        var userSettings = _userSettingsService.Current;
 
         try
         {

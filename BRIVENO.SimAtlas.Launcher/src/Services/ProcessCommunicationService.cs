@@ -108,7 +108,7 @@ public class ProcessCommunicationService : IProcessCommunicationService, IDispos
                 // A new client is created for each attempt and disposed at the end of that
                 // iteration by the using declaration.
                 using var client = new Infrastructure.NamedPipe.NamedPipeClient(AppConstants.LauncherPipeName);
-                messageSent = client.SendOneTimeMessage("OtherInstanceStarted");
+                messageSent = client.SendOneTimeMessage(PipeMessages.OtherInstanceStarted);
                 
                 if (messageSent)
                 {
